@@ -1,0 +1,10 @@
+namespace Qualeto.Connector.GoogleDrive.Helpers
+{
+    public class AccessDeniedException: GoogleDriveException
+    {
+        public AccessDeniedException()
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Qualeto.Question.Interfaces
+{
+    public interface IPicklistDoubleItem : IPicklistItem
+    {
+        double? Value { get; set; }
+    }
+}

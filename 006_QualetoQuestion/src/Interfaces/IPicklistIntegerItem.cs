@@ -1,0 +1,7 @@
+namespace Qualeto.Question.Interfaces
+{
+    public interface IPicklistIntegerItem : IPicklistItem
+    {
+        int? Value { get; set; }
+    }
+}

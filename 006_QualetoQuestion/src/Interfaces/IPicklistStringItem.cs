@@ -1,0 +1,7 @@
+namespace Qualeto.Question.Interfaces
+{
+    public interface IPicklistStringItem : IPicklistItem
+    {
+        string Value { get; set; }
+    }
+}
