@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+
 namespace Qualeto.Metadata.Ui.Helpers
 {
     public class ExpressionHelper
@@ -8,7 +12,10 @@ namespace Qualeto.Metadata.Ui.Helpers
             InString,
             InMetadataData,
             InFunction,
-            InsertFunction
+            InsertFunction,
+            InMetadataTag,
+            ExpectingMetadata = Emtpy,
+            ExpectingFunction = InsertFunction
         }
 
         public class ExpressionStateInformation
@@ -114,6 +121,14 @@ namespace Qualeto.Metadata.Ui.Helpers
             }
 
             return inString ? ExpressionState.InString : state;
+        }
+
+        /// <summary>
+        /// The names of the tags an expression uses: the text after each '[' up to ']', '(' or a space.
+        /// </summary>
+        public static IEnumerable<string> GetTagNames(string text)
+        {
+            return Regex.Matches(text ?? "", @"\[([^\[\]\(\)""{}\s]+)").Cast<Match>().Select(m => m.Groups[1].Value);
         }
 
         public static string InsertText(ExpressionState expressionState, string text, string textToInsert, int caretOffset, int openingDelimeterOffset)

@@ -24,6 +24,7 @@ namespace Qualeto.Metadata.Ui.Helpers
             switch (group)
             {
                 case MetadataType.Standard:
+                case MetadataType.Runtime:
                     Image = new BitmapImage(new Uri(string.Format(RESOURCES_URI, "Standard.png")));
                     break;
                 case MetadataType.Global:
@@ -36,6 +37,8 @@ namespace Qualeto.Metadata.Ui.Helpers
                     Image = new BitmapImage(new Uri(string.Format(RESOURCES_URI, "Template.png")));
                     break;
                 case MetadataType.Connector:
+                case MetadataType.Question:
+                case MetadataType.File:
                     Image = new BitmapImage(new Uri(string.Format(RESOURCES_URI, "Connector.png")));
                     break;
             }

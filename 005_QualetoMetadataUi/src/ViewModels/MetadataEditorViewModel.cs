@@ -151,7 +151,8 @@ namespace Qualeto.Metadata.Ui.ViewModels
             _editor = editor;
             _originalMetadata = metadata as IMetadataItem[] ?? metadataitems?.ToArray();
 
-            AddMetadataGroup(_originalMetadata, MetadataType.Connector);
+            foreach (var type in _originalMetadata.Select(i => i.Info.Type).Distinct())
+                AddMetadataGroup(_originalMetadata, type);
             MarkDuplicates(MetadataGroups);
 
             AddMetadataContextMenuItems(MetadataContextMenuItems, _metadataGroups);
@@ -323,6 +324,7 @@ namespace Qualeto.Metadata.Ui.ViewModels
             try
             {
                 _squiggles.SetSegment(null);
+                UpdateMetadataInUse();
                 State = string.CompareOrdinal(_editor.Text, _originalExpression) == 0 ? 
                     ViewModelState.Unmodified : ViewModelState.Modified;
             }
@@ -775,6 +777,7 @@ namespace Qualeto.Metadata.Ui.ViewModels
             switch (type)
             {
                 case MetadataType.Standard:
+                case MetadataType.Runtime:
                     return Resources.STANDARD_CAPTION;
                 case MetadataType.Global:
                     return Resources.GLOBAL_CAPTION;
@@ -783,9 +786,24 @@ namespace Qualeto.Metadata.Ui.ViewModels
                 case MetadataType.Template:
                     return Resources.TEMPLATE_CAPTION;
                 case MetadataType.Connector:
+                case MetadataType.Question:
+                case MetadataType.File:
                     return Resources.CONNECTOR_CAPTION;
                 default:
                     return "";
+            }
+        }
+
+        private void UpdateMetadataInUse()
+        {
+            MetadataInUse.Clear();
+            var known = _metadataGroups.SelectMany(g => g.Tags.Values).ToList();
+            foreach (var name in ExpressionHelper.GetTagNames(_editor.Text).Distinct())
+            {
+                var tag = known.FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
+                MetadataInUse.Add(tag != null
+                    ? new MetadataDisplayItem(tag)
+                    : new MetadataDisplayItem(new MetadataItem(name, ""), true, Resources.ERROR_CAPTION));
             }
         }
 

@@ -60,3 +60,14 @@ namespace Qualeto.Question.Helpers
         #endregion
     }
 }
+
+namespace Qualeto.Question.Helpers
+{
+    public static class ConnectorQuestionExtensions
+    {
+        public static ConnectorQuestionGridItem AsQuestionGridItem(this ConnectorQuestion question)
+        {
+            return new ConnectorQuestionGridItem(question);
+        }
+    }
+}

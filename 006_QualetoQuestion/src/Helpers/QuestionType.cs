@@ -12,6 +12,7 @@ namespace Qualeto.Question.Helpers
         Boolean,
         Integer,
         Double,
-        BrowseList
+        BrowseList,
+        Text = Edit
     }
 }

@@ -52,14 +52,14 @@ namespace Qualeto.Question.ViewModels
             }, Owner, Resources.YES_BUTTON, Resources.NO_BUTTON);
             if (!confirmDeletion)
                 return;
-            _questionFields.Remove(SelectedQuestion.Question);
+            _questionFields.Remove(SelectedQuestion.Instance);
             SelectedQuestion = null;
             LoadQuestions();
         }
 
         private void ConfigureQuestion(object obj)
         {
-            var selected = SelectedQuestion.Question;
+            var selected = SelectedQuestion.Instance;
             var ql = _questions.ToList();
             var ret = new QuestionSetup(Owner, ql, selected, _questionGridItems.IndexOf(SelectedQuestion)).ShowDialog();
             if (ret != true)
@@ -73,7 +73,7 @@ namespace Qualeto.Question.ViewModels
             }
             finally
             {
-                SelectedQuestion = _questionGridItems.SingleOrDefault(q => q.Question == selected);
+                SelectedQuestion = _questionGridItems.SingleOrDefault(q => q.Instance == selected);
             }
         }
 

@@ -52,6 +52,11 @@ namespace Qualeto.Question.Views
             this.SetCommonDialogBindingProperties(_viewModel);
         }
 
+        public QuestionSetup(Window owner, ICollection<ConnectorQuestion> questionList)
+            : this(owner, questionList, null, -1)
+        {
+        }
+
         #endregion Constructors
 
         #region Public Properties
@@ -81,7 +86,7 @@ namespace Qualeto.Question.Views
             if (_viewModel.Modified)
             {
                 var cancelSettings = false;
-                DialogBox(QualetoDialogBoxStrings.UnsavedChanges, QualetoDialogBoxStrings.ExitWithoutSaving, () =>
+                _viewModel.DialogBox(QualetoDialogBoxStrings.UnsavedChanges, QualetoDialogBoxStrings.ExitWithoutSaving, () =>
                 {
                     cancelSettings = true;
                 }, () =>
