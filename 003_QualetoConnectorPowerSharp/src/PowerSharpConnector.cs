@@ -122,6 +122,10 @@ namespace Qualeto.Connector.PowerSharp
         {
         }
 
+        public void InstanceRemoved(int instance)
+        {
+        }
+
         /// <summary>
         /// Set up the locale
         /// </summary>
@@ -220,7 +224,7 @@ namespace Qualeto.Connector.PowerSharp
         {
             var matchTagName = Regex.Match(tagName.Replace(Environment.NewLine, ""), @"\[([^]]*)\]").Groups[1].ToString();
             string getValue = "";
-            if (dvMetadataValues != null)
+            if (dvMetadataValues != null && dvMetadataValues.ContainsKey(matchTagName))
             {
                 getValue = dvMetadataValues[matchTagName];
             }
@@ -241,8 +245,10 @@ namespace Qualeto.Connector.PowerSharp
                 return;
             }
             ScriptMetadataConnector.DocumentName = documentName;
+            ScriptMetadataConnector.DVmetadataValues = null;
             var connectorSettings = new PowerSharpConnectorSettings(Settings);
             var script = GetScript(connectorSettings);
+            ScriptMetadataConnector.QuestionList = connectorSettings.ConnectorQuestions;
             try
             {
                 if (string.Compare(connectorSettings.ScriptType, "C#", StringComparison.InvariantCultureIgnoreCase) == 0)
@@ -332,14 +338,14 @@ namespace Qualeto.Connector.PowerSharp
             var allFileNames = "";
             if (connectorSettings.ExternalReferences.Any())
             {
-                var paths = connectorSettings.ExternalReferences?.Where(x => !string.IsNullOrEmpty(x)).Select(x => x).Aggregate((fl, next) => fl + '|' + next);
+                var paths = connectorSettings.ExternalReferences?.Where(x => !string.IsNullOrEmpty(x)).Select(x => Path.GetFileName(x) + '|' + x).Aggregate((fl, next) => fl + '|' + next);
                 allFileNames = paths;
             }
             if (File.Exists(connectorSettings.ScriptFilePath))
             {
-                allFileNames += '|' + connectorSettings.ScriptFilePath;
+                allFileNames += '|' + Path.GetFileName(connectorSettings.ScriptFilePath) + '|' + connectorSettings.ScriptFilePath;
             }
-            return allFileNames.TrimEnd('|');
+            return allFileNames.Trim('|');
         }
         public void Import(int order, string exportedFiles, string destinationDirectory)
         {

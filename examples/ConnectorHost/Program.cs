@@ -3,7 +3,9 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Qualeto.Connector;
+using Qualeto.Connectors;
 
 namespace ConnectorHost
 {
@@ -51,11 +53,34 @@ namespace ConnectorHost
 
         public static IQualetoConnector Compose(string assemblyPath, IConnectionServices connectionServices)
         {
-            var container = new CompositionContainer(new AssemblyCatalog(Path.GetFullPath(assemblyPath)));
+            // Where WPF is missing (Mono), the connector's views can't load: the catalog takes the types that do.
+            var assembly = Assembly.LoadFrom(Path.GetFullPath(assemblyPath));
+            Type[] types;
+            try
+            {
+                types = assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                types = e.Types.Where(t => t != null).ToArray();
+            }
+            var container = new CompositionContainer(new TypeCatalog(types.Where(IsExported)));
             var batch = new CompositionBatch();
             batch.AddExportedValue("ConnectionServices", connectionServices);
             container.Compose(batch);
             return container.GetExportedValue<IQualetoConnector>();
+        }
+
+        private static bool IsExported(Type type)
+        {
+            try
+            {
+                return type.IsDefined(typeof(ExportAttribute), false);
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
         }
 
         private static string Run(IQualetoConnector connector, string command, string[] args)

@@ -7,30 +7,6 @@ using System.Threading.Tasks;
 
 namespace Qualeto.Connector
 {
-    public enum LogType
-    {
-        Detailed,
-        Debug,
-        Info,
-        Information,
-        Warning,
-        Error
-    }
-
-    public class LogMessageEventArgs : EventArgs
-    {
-        public LogMessageEventArgs(LogType logType, string message)
-        {
-            LogType = logType;
-            Message = message;
-        }
-
-        public LogType LogType { get; }
-        public string Message { get; }
-    }
-
-    public delegate void LogMessageEventHandler(object sender, LogMessageEventArgs e);
-
     public class ConnectorException : Exception
     {
         public ConnectorException(string message) : base(message) { }
@@ -56,6 +32,34 @@ namespace Qualeto.Connector
         bool GetOAuth2Enabled(string connectionId, string propertyName);
         string GetOAuth2AccessToken(string connectionId, string propertyName, bool refresh);
     }
+
+}
+
+namespace Qualeto.Connectors
+{
+    public enum LogType
+    {
+        Detailed,
+        Debug,
+        Info,
+        Information,
+        Warning,
+        Error
+    }
+
+    public class LogMessageEventArgs : EventArgs
+    {
+        public LogMessageEventArgs(LogType logType, string message)
+        {
+            LogType = logType;
+            Message = message;
+        }
+
+        public LogType LogType { get; }
+        public string Message { get; }
+    }
+
+    public delegate void LogMessageEventHandler(object sender, LogMessageEventArgs e);
 
     public interface IQualetoConnector : IDisposable
     {

@@ -75,6 +75,7 @@ namespace Telerik.Windows.Controls
     {
     }
 
+    [ContentProperty(nameof(Columns))]
     public class RadGridView : DataGrid
     {
         public static readonly RoutedEvent SortedEvent = EventManager.RegisterRoutedEvent(
@@ -85,6 +86,8 @@ namespace Telerik.Windows.Controls
             add => AddHandler(SortedEvent, value);
             remove => RemoveHandler(SortedEvent, value);
         }
+
+        public new GridViewItems Items => new GridViewItems(base.Items);
 
         public SortDescriptorCollection SortDescriptors { get; } = new SortDescriptorCollection();
 
@@ -97,6 +100,27 @@ namespace Telerik.Windows.Controls
             foreach (var column in Columns.Where(c => c.SortDirection != null))
                 SortDescriptors.Add(new SortDescriptor { Member = column.SortMemberPath, SortDirection = column.SortDirection.Value });
             RaiseEvent(new GridViewSortedEventArgs(SortedEvent, this));
+        }
+    }
+
+    /// <summary>The grid's items, with their change event public as in Telerik's DataItemCollection.</summary>
+    public class GridViewItems
+    {
+        private readonly ItemCollection _items;
+
+        internal GridViewItems(ItemCollection items)
+        {
+            _items = items;
+        }
+
+        public int Count => _items.Count;
+
+        public object this[int index] => _items[index];
+
+        public event System.Collections.Specialized.NotifyCollectionChangedEventHandler CollectionChanged
+        {
+            add => ((System.Collections.Specialized.INotifyCollectionChanged)_items).CollectionChanged += value;
+            remove => ((System.Collections.Specialized.INotifyCollectionChanged)_items).CollectionChanged -= value;
         }
     }
 

@@ -13,7 +13,7 @@ public class PowerShellEngine : IPowerShellEngine
 {
     private string _outputMessage;
     private readonly InitialSessionState _state;
-    private Pipeline _pipeline;
+    private PowerShell _pipeline;
     private Runspace _runspace;
     private bool _iserror;
 
@@ -27,13 +27,15 @@ public class PowerShellEngine : IPowerShellEngine
         _runspace = RunspaceFactory.CreateRunspace(_state);
         _runspace.Open();
         _runspace.SessionStateProxy.SetVariable("ScriptMetadataService", new ScriptMetadataServicePs());
-        _pipeline = _runspace.CreatePipeline(script);
-        _pipeline.Output.DataReady += HandleOutputDataReady;
-        _pipeline.Error.DataReady += HandleErrorDataReady;
+        _pipeline = PowerShell.Create();
+        _pipeline.Runspace = _runspace;
+        _pipeline.AddScript(script);
+        var output = new PSDataCollection<PSObject>();
+        output.DataAdded += HandleOutputDataReady;
+        _pipeline.Streams.Error.DataAdded += HandleErrorDataReady;
         await Task.Run(() =>
         {
-            _pipeline.Invoke();
-            _pipeline.Input.Close();
+            _pipeline.Invoke(null, output);
         });
         return new PowerShellResult
         {
@@ -47,11 +49,13 @@ public class PowerShellEngine : IPowerShellEngine
         _runspace = RunspaceFactory.CreateRunspace(_state);
         _runspace.Open();
         _runspace.SessionStateProxy.SetVariable("ScriptMetadataService", new ScriptMetadataServicePs());
-        _pipeline = _runspace.CreatePipeline(script);
-        _pipeline.Output.DataReady += HandleOutputDataReady;
-        _pipeline.Error.DataReady += HandleErrorDataReady;
-        _pipeline.Invoke();
-        _pipeline.Input.Close();
+        _pipeline = PowerShell.Create();
+        _pipeline.Runspace = _runspace;
+        _pipeline.AddScript(script);
+        var output = new PSDataCollection<PSObject>();
+        output.DataAdded += HandleOutputDataReady;
+        _pipeline.Streams.Error.DataAdded += HandleErrorDataReady;
+        _pipeline.Invoke(null, output);
         return new PowerShellResult
         {
             isError = _iserror,
@@ -82,26 +86,20 @@ public class PowerShellEngine : IPowerShellEngine
         _state.Assemblies.Add(new SessionStateAssemblyEntry(assembly, path));
     }
 
-    private void HandleErrorDataReady(object sender, EventArgs e)
+    private void HandleErrorDataReady(object sender, DataAddedEventArgs e)
     {
-        var objects = sender as PipelineReader<object>;
+        var objects = sender as PSDataCollection<ErrorRecord>;
         if (objects == null) return;
-        while (objects.Count > 0)
-        {
-            _iserror = true;
-            SetOutput(objects.Read().ToString());
-        }
+        _iserror = true;
+        SetOutput(objects[e.Index].ToString());
     }
 
-    private void HandleOutputDataReady(object sender, EventArgs e)
+    private void HandleOutputDataReady(object sender, DataAddedEventArgs e)
     {
-        var objects = sender as PipelineReader<PSObject>;
+        var objects = sender as PSDataCollection<PSObject>;
         if (objects == null) return;
-        while (objects.Count > 0)
-        {
-            _iserror = false;
-            SetOutput(objects.Read().ToString());
-        }
+        _iserror = false;
+        SetOutput(objects[e.Index].ToString());
     }
 
     private void SetOutput(string outputScript)
@@ -111,6 +109,6 @@ public class PowerShellEngine : IPowerShellEngine
 
     public void StopPowerShellExecution()
     {
-        _pipeline?.StopAsync();
+        _pipeline?.BeginStop(null, null);
     }
 }

@@ -116,6 +116,11 @@ public class ScriptingEngine : IScriptingEngine
         _scriptOption = _scriptOption.AddReferences(asm);
     }
 
+    public void AddReference(string path)
+    {
+        _scriptOption = _scriptOption.AddReferences(path);
+    }
+
     public void Terminate(CancellationTokenSource cancellationToken)
     {
         cancellationToken?.Cancel();

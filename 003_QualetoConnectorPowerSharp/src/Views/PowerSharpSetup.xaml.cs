@@ -150,6 +150,7 @@ namespace Qualeto.Connector.PowerSharp.Views
                                       _viewModel.ShowQuestionsCaption ? 
                 _viewModel.HideQuestionsCaption : 
                 _viewModel.ShowQuestionsCaption;
+            QuestionDockPanel.Visibility = QuestionDockPanel.IsVisible ? Visibility.Collapsed : Visibility.Visible;
         }
     }
 }
