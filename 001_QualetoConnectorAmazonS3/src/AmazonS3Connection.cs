@@ -1,5 +1,6 @@
 using Qualeto.Connector.Connections;
 using Qualeto.Types;
+using Qualeto.Connectors;
 using Qualeto.Types.Connections;
 using System;
 using System.Collections.Generic;
@@ -243,6 +244,7 @@ namespace Qualeto.Connector.AmazonS3
         LogDetailed(Resources.DISPALYOUTDIR + _connectorSettings.FileName);
 
         var newKeyName = _connectorSettings.FileName;
+        if (string.IsNullOrEmpty(newKeyName)) newKeyName = fileName;
         newKeyName = newKeyName.Replace('/', '!'); 
         LogDetailed(Resources.PARSEDOUTPUT + newKeyName);
         var filePathToBucket = string.Empty;
@@ -276,7 +278,7 @@ namespace Qualeto.Connector.AmazonS3
             throw new ConnectorException(string.Format(Resources.BUCKET_IS_NOT_EXIST, _connectorSettings.BucketName));
           }
 
-          LogInfo(Resources.UPLOADING_File + _connectorSettings.BucketName);
+          LogInfo(string.Format(Resources.UPLOADING_File, _connectorSettings.BucketName));
           LogInfo(Resources.FOLDER + ":" + filePathToBucket);
 
           if (string.IsNullOrEmpty(newKeyName))
@@ -397,6 +399,7 @@ namespace Qualeto.Connector.AmazonS3
         LogDetailed(Resources.DISPALYOUTDIR + _connectorSettings.FileName);
 
         var newKeyName = ParseExpression(_connectorSettings.FileName, _connectorSettings.ConnectorQuestions, dvMetadataValues);
+        if (string.IsNullOrEmpty(newKeyName)) newKeyName = fileName;
         newKeyName = newKeyName.Replace('/', '!');
         LogDetailed(Resources.PARSEDOUTPUT + newKeyName);
         var filePathToBucket = string.Empty;
@@ -431,7 +434,7 @@ namespace Qualeto.Connector.AmazonS3
             throw new ConnectorException(string.Format(Resources.BUCKET_IS_NOT_EXIST, _connectorSettings.BucketName));
           }
 
-          LogInfo(Resources.UPLOADING_File + _connectorSettings.BucketName);
+          LogInfo(string.Format(Resources.UPLOADING_File, _connectorSettings.BucketName));
           LogInfo(Resources.FOLDER + ":" + filePathToBucket);
 
           if (string.IsNullOrEmpty(newKeyName))

@@ -92,6 +92,7 @@ namespace Qualeto.Connector.AmazonS3.UserControls
         {
             //Switch the text on the button to provide user to see what will happen if they click it.
             ShowQuestionBtn.Content = ShowQuestionBtn.Content.ToString() == Properties.Resources.SHOW_QUESTIONS ? Properties.Resources.HIDE_QUESTIONS : Properties.Resources.SHOW_QUESTIONS;
+            StackPanelQuestions.Visibility = StackPanelQuestions.IsVisible ? Visibility.Collapsed : Visibility.Visible;
         }
     }
 }
