@@ -35,6 +35,7 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
         private string _testDocument;
         private ConnectorQuestion _selectedQuestion;
         private CancellationTokenSource _cancellation;
+        private ScriptingEngine _scriptingEngine;
         private PowerShellEngine _powerShellEngine;
         private bool _isExecuting;
 
@@ -245,7 +246,7 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
                 {
                     if (csharp)
                     {
-                        var engine = new ScriptingEngine();
+                        var engine = _scriptingEngine = new ScriptingEngine();
                         engine.AddReference(references);
                         foreach (var path in ExternalReferences.Where(File.Exists))
                             engine.ImportNamespace(Assemblies.GetNamespaces(path));
@@ -278,7 +279,7 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
 
         private void Stop()
         {
-            new ScriptingEngine().Terminate(_cancellation);
+            _scriptingEngine?.Terminate(_cancellation);
             _powerShellEngine?.StopPowerShellExecution();
         }
 
