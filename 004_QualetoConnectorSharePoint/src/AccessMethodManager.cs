@@ -22,16 +22,16 @@ namespace Qualeto.Connector.SharePoint
                     return new SharepointSdkAccessMethod(settings.UserName, settings.Password, string.Empty, parsedUrl, false);
                 }
             
-                var oauth2Enabled = connectionServices.GetOAuth2Enabled(settings.ConnectionId, "OAuth2");
-                var spOnline = connectionServices.GetBoolean(settings.ConnectionId, SharePointConnectorSettings.SpOnline) ?? false;
+                var oauth2Enabled = connectionServices.GetOAuth2Enabled(settings.ConnectionId, SharePointConnections.OAuth2Id);
+                var spOnline = connectionServices.GetBoolean(settings.ConnectionId, SharePointConnections.SpOnlineId) ?? false;
 
                 if (spOnline && oauth2Enabled)
                 {
-                    var accessToken = connectionServices.GetOAuth2AccessToken(settings.ConnectionId, "OAuth2", true);
+                    var accessToken = connectionServices.GetOAuth2AccessToken(settings.ConnectionId, SharePointConnections.OAuth2Id, true);
                     return new SharepointSdkAccessMethod(accessToken, parsedUrl);
                 }
 
-                var credential = connectionServices.GetCredential(settings.ConnectionId, CommonConnectorSettings.Credentials);
+                var credential = connectionServices.GetCredential(settings.ConnectionId, SharePointConnections.CredentialsId);
                 if (credential == null)
                 {
                     throw new ConnectorException(Resources.CREDENTIALS_NOT_FOUND);

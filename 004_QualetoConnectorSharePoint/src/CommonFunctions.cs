@@ -310,9 +310,10 @@ namespace Qualeto.Connector.SharePoint
                 var uploadId = Guid.NewGuid();
                 ClientResult<long> bytesUploaded = new ClientResult<long>();
 
-                while (stream.Read(buffer, 0, buffer.Length) > 0)
+                int read;
+                while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    using (var ms = new MemoryStream(buffer)) 
+                    using (var ms = new MemoryStream(buffer, 0, read)) 
                     { 
                         if (stream.Position == fileSize) //Last part of the file
                         {
@@ -464,7 +465,7 @@ namespace Qualeto.Connector.SharePoint
 
                 if (existsAsListItem)
                 {
-                    UploadListItem(context, library, encodedFileNameWithUniqueTag, uniqueTagExists, out parsedFileName, encodedFileNameWithUniqueTag,
+                    UploadListItem(context, library, newFileNameWithoutExtension, uniqueTagExists, out parsedFileName, encodedFileNameWithUniqueTag,
                         encodedName, settings, logMessage, fullServerFilePath, sourceFileExtension, documentName, questions, dvMetadataValues);
                 }
                 else 
@@ -658,7 +659,7 @@ namespace Qualeto.Connector.SharePoint
 
                 logMessage(Resources.SETTING_FIELDS_LOG_MESSAGE_COMPLETE);
             }
-            logMessage(string.Format(Resources.UPLOADING_DOCUMENT_LOG_MESSAGE,
+            logMessage(string.Format(Resources.UPLOADING_DOCUMENT_LOG_MESSAGE +
                 fullServerFilePath.Substring(0, fullServerFilePath.LastIndexOf('/') + 1) + parsedFileName));
             addedItem.Update();
             context.ExecuteQuery();
@@ -740,6 +741,7 @@ namespace Qualeto.Connector.SharePoint
 
             // Wait for the task to complete, but timeout if it takes too long
             bool executionFinished = WaitForTaskResponsively(queryExecutionTask, new decimal(15000));
+            attachmentInformation.ContentStream.Dispose();
 
             if (!executionFinished)
             {
