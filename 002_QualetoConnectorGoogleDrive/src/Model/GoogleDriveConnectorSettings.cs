@@ -172,10 +172,10 @@ namespace Qualeto.Connector.GoogleDrive.Model
                     Regex = ReadNode(question, QRegexNode),
                     Sample = ReadNode(question, QSampleNode),
                     Tooltip = ReadNode(question, QTooltipNode),
-                    MinimumSize = int.Parse(ReadNode(question, QMinSizeNode)),
-                    MaximumSize = int.Parse(ReadNode(question, QMaxSizeNode)),
-                    IsRequired = bool.Parse(ReadNode(question, QIsRequiredNode)),
-                    QuestionType = (Question.Helpers.QuestionType) int.Parse(ReadNode(question, QQuestionTypeNode)),
+                    MinimumSize = GetInt(question, QMinSizeNode),
+                    MaximumSize = GetInt(question, QMaxSizeNode),
+                    IsRequired = GetBool(question, QIsRequiredNode),
+                    QuestionType = (Question.Helpers.QuestionType?) GetInt(question, QQuestionTypeNode),
                     Picklist = GetPicklistItems(GetElement(question, QPicklistNode))
                 });
             foreach (var cq in questions)

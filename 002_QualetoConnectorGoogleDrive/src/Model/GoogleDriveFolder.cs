@@ -64,6 +64,7 @@ namespace Qualeto.Connector.GoogleDrive.Model
         public void Sort()
         {
             Children = Children.OrderBy(x => x.Name, StringComparer.InvariantCultureIgnoreCase).ToList();
+            OnPropertyChanged("Children");
         }
     }
 }

@@ -307,6 +307,8 @@ namespace Qualeto.Connector.GoogleDrive.ViewModel
 
         public void Loaded()
         {
+            foreach (var question in Settings.ConnectorQuestions) _questionFields.Add(question);
+            LoadQuestions();
             IsBusyContent = Resources.CONNECTING_TO_GOOGLE;
             IsBusy = true;
 
