@@ -189,23 +189,26 @@ namespace Qualeto.Connector.GoogleDrive
             using (var stream = new FileStream(documentName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 const string contentType = "application/octet-stream";
-                var progress = existingFileId == null
-                    ? await Call(token =>
+                await Call(async token =>
+                {
+                    IUploadProgress progress;
+                    if (existingFileId == null)
                     {
                         var create = _service.Files.Create(new DriveFile { Name = name, Parents = new List<string> { folderId } }, stream, contentType);
                         create.SupportsAllDrives = true;
-                        return create.UploadAsync(token);
-                    })
-                    : await Call(token =>
+                        progress = await create.UploadAsync(token);
+                    }
+                    else
                     {
                         var update = _service.Files.Update(new DriveFile(), existingFileId, stream, contentType);
                         update.SupportsAllDrives = true;
-                        return update.UploadAsync(token);
-                    });
-                if (progress.Status != UploadStatus.Completed)
-                    throw progress.Exception is GoogleApiException e && (e.HttpStatusCode == HttpStatusCode.Unauthorized || e.HttpStatusCode == HttpStatusCode.Forbidden)
-                        ? new AccessDeniedException()
-                        : progress.Exception ?? new GoogleDriveException(string.Format(Resources.UPLOAD_FAILED, name));
+                        progress = await update.UploadAsync(token);
+                    }
+                    // A failed upload reports its error instead of throwing it: Call maps it like any other.
+                    if (progress.Status != UploadStatus.Completed)
+                        throw progress.Exception ?? new GoogleDriveException(string.Format(Resources.UPLOAD_FAILED, name));
+                    return progress;
+                });
             }
         }
     }
