@@ -12,7 +12,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "16.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class Resources {
+    public class Resources {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
@@ -89,7 +89,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Bucket.
         /// </summary>
-        internal static string BUCKET {
+        public static string BUCKET {
             get {
                 return ResourceManager.GetString("BUCKET", resourceCulture);
             }
@@ -98,7 +98,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Choose a bucket.
         /// </summary>
-        internal static string BUCKET_CHOOSE {
+        public static string BUCKET_CHOOSE {
             get {
                 return ResourceManager.GetString("BUCKET_CHOOSE", resourceCulture);
             }
@@ -125,7 +125,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Cancel.
         /// </summary>
-        internal static string CANCEL {
+        public static string CANCEL {
             get {
                 return ResourceManager.GetString("CANCEL", resourceCulture);
             }
@@ -233,7 +233,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Default value.
         /// </summary>
-        internal static string DEFAULT_VALUE_CAPTION {
+        public static string DEFAULT_VALUE_CAPTION {
             get {
                 return ResourceManager.GetString("DEFAULT_VALUE_CAPTION", resourceCulture);
             }
@@ -251,7 +251,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Disconnect.
         /// </summary>
-        internal static string DISCONNECT {
+        public static string DISCONNECT {
             get {
                 return ResourceManager.GetString("DISCONNECT", resourceCulture);
             }
@@ -278,7 +278,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Choose a file name.
         /// </summary>
-        internal static string FILE_CHOOSE {
+        public static string FILE_CHOOSE {
             get {
                 return ResourceManager.GetString("FILE_CHOOSE", resourceCulture);
             }
@@ -296,7 +296,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to File name.
         /// </summary>
-        internal static string FILE_NAME {
+        public static string FILE_NAME {
             get {
                 return ResourceManager.GetString("FILE_NAME", resourceCulture);
             }
@@ -323,7 +323,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Folder.
         /// </summary>
-        internal static string FOLDER {
+        public static string FOLDER {
             get {
                 return ResourceManager.GetString("FOLDER", resourceCulture);
             }
@@ -332,7 +332,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Choose a folder name.
         /// </summary>
-        internal static string FOLDER_CHOOSE {
+        public static string FOLDER_CHOOSE {
             get {
                 return ResourceManager.GetString("FOLDER_CHOOSE", resourceCulture);
             }
@@ -449,7 +449,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Overwrite if file exists.
         /// </summary>
-        internal static string OVERWRITE_IF_FILE_EXISTS {
+        public static string OVERWRITE_IF_FILE_EXISTS {
             get {
                 return ResourceManager.GetString("OVERWRITE_IF_FILE_EXISTS", resourceCulture);
             }
@@ -485,7 +485,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Enter question..
         /// </summary>
-        internal static string QUESTION_CAPTION {
+        public static string QUESTION_CAPTION {
             get {
                 return ResourceManager.GetString("QUESTION_CAPTION", resourceCulture);
             }
@@ -494,7 +494,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Questions.
         /// </summary>
-        internal static string QUESTIONS {
+        public static string QUESTIONS {
             get {
                 return ResourceManager.GetString("QUESTIONS", resourceCulture);
             }
@@ -548,7 +548,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Save.
         /// </summary>
-        internal static string SAVE {
+        public static string SAVE {
             get {
                 return ResourceManager.GetString("SAVE", resourceCulture);
             }
@@ -602,7 +602,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Show questions.
         /// </summary>
-        internal static string SHOW_QUESTIONS {
+        public static string SHOW_QUESTIONS {
             get {
                 return ResourceManager.GetString("SHOW_QUESTIONS", resourceCulture);
             }
@@ -611,7 +611,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Tag Name.
         /// </summary>
-        internal static string TAG_NAME_CAPTION {
+        public static string TAG_NAME_CAPTION {
             get {
                 return ResourceManager.GetString("TAG_NAME_CAPTION", resourceCulture);
             }
@@ -620,7 +620,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Add question.
         /// </summary>
-        internal static string TOOLTIP_ADD_QUESTION {
+        public static string TOOLTIP_ADD_QUESTION {
             get {
                 return ResourceManager.GetString("TOOLTIP_ADD_QUESTION", resourceCulture);
             }
@@ -629,7 +629,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Delete question.
         /// </summary>
-        internal static string TOOLTIP_DELETE_QUESTION {
+        public static string TOOLTIP_DELETE_QUESTION {
             get {
                 return ResourceManager.GetString("TOOLTIP_DELETE_QUESTION", resourceCulture);
             }
@@ -638,7 +638,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Edit question.
         /// </summary>
-        internal static string TOOLTIP_EDIT_QUESTION {
+        public static string TOOLTIP_EDIT_QUESTION {
             get {
                 return ResourceManager.GetString("TOOLTIP_EDIT_QUESTION", resourceCulture);
             }
@@ -647,7 +647,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Move down.
         /// </summary>
-        internal static string TOOLTIP_MOVEDOWN {
+        public static string TOOLTIP_MOVEDOWN {
             get {
                 return ResourceManager.GetString("TOOLTIP_MOVEDOWN", resourceCulture);
             }
@@ -656,7 +656,7 @@ namespace Qualeto.Connector.AmazonS3.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Move up.
         /// </summary>
-        internal static string TOOLTIP_MOVEUP {
+        public static string TOOLTIP_MOVEUP {
             get {
                 return ResourceManager.GetString("TOOLTIP_MOVEUP", resourceCulture);
             }

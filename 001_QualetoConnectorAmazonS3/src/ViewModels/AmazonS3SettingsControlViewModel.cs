@@ -108,13 +108,6 @@ namespace Qualeto.Connector.AmazonS3.ViewModels
         public ICommand MoveUpCommand { get; }
         public ICommand MoveDownCommand { get; }
 
-        public string SaveCaption => Resources.SAVE;
-        public string DisconnectCaption => Resources.DISCONNECT;
-        public string OverwriteCaption => Resources.OVERWRITE_IF_FILE_EXISTS;
-        public string TagNameCaption => Resources.TAG_NAME_CAPTION;
-        public string QuestionCaption => Resources.QUESTION_CAPTION;
-        public string DefaultValueCaption => Resources.DEFAULT_VALUE_CAPTION;
-
         /// <summary>
         /// The folders right under a folder of the selected bucket (the bucket's root for null).
         /// </summary>
