@@ -1,15 +1,17 @@
 // Stand-in for Microsoft.Xaml.Behaviors.Wpf: a Behavior<T> is attached to its control through
-// Interaction.Behaviors and told when it is attached or detached.
-using System.Collections.ObjectModel;
+// Interaction.Behaviors and told when it is attached or detached. As in the real library, behaviors are
+// Freezables in a FreezableCollection held by the control, so that their bindings find its DataContext.
+using System;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Markup;
+using System.Windows.Media.Animation;
 
 [assembly: XmlnsDefinition("http://schemas.microsoft.com/xaml/behaviors", "Microsoft.Xaml.Behaviors")]
 
 namespace Microsoft.Xaml.Behaviors
 {
-    public abstract class Behavior : DependencyObject
+    public abstract class Behavior : Animatable
     {
         public DependencyObject AssociatedObject { get; private set; }
 
@@ -32,6 +34,8 @@ namespace Microsoft.Xaml.Behaviors
         protected virtual void OnDetaching()
         {
         }
+
+        protected override Freezable CreateInstanceCore() => (Freezable)Activator.CreateInstance(GetType());
     }
 
     public abstract class Behavior<T> : Behavior where T : DependencyObject
@@ -39,13 +43,19 @@ namespace Microsoft.Xaml.Behaviors
         public new T AssociatedObject => (T)base.AssociatedObject;
     }
 
-    public class BehaviorCollection : ObservableCollection<Behavior>
+    public class BehaviorCollection : FreezableCollection<Behavior>
     {
+        public BehaviorCollection()
+        {
+            ((INotifyCollectionChanged)this).CollectionChanged += OnCollectionChanged;
+        }
+
         internal DependencyObject Owner { get; set; }
 
-        protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
+        protected override Freezable CreateInstanceCore() => new BehaviorCollection();
+
+        private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            base.OnCollectionChanged(e);
             if (e.NewItems != null)
                 foreach (Behavior behavior in e.NewItems)
                     behavior.Attach(Owner);

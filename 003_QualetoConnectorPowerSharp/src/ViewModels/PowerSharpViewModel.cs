@@ -28,7 +28,7 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
     {
         private const string CSharp = "C#";
         private readonly PowerSharpConnectorSettings _settings;
-        private readonly SynchronizationContext _context = SynchronizationContext.Current;
+        private SynchronizationContext _context;
         private FrameworkElement _content;
         private string _scriptType;
         private string _scriptFilePath;
@@ -45,8 +45,9 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
             _scriptType = string.IsNullOrEmpty(settings.ScriptType) ? CSharp : settings.ScriptType;
             _scriptFilePath = settings.ScriptFilePath;
             _testDocument = settings.TestDocument;
-            foreach (var name in settings.FrameworkReferences)
-                FrameworkReferences.Add(new ReferencedAssembly { Name = name, AssemblyPath = name, IsSelected = true });
+            foreach (var path in settings.FrameworkReferences)
+                FrameworkReferences.Add(new ReferencedAssembly { Name = Assemblies.GetAssemblyNames().FirstOrDefault(n =>
+                    string.Equals(Assemblies.QueryAssemblyInfo(n), path, StringComparison.OrdinalIgnoreCase)) ?? path, AssemblyPath = path, IsSelected = true });
             foreach (var path in settings.ExternalReferences)
                 ExternalReferences.Add(path);
             foreach (var question in settings.ConnectorQuestions)
@@ -230,6 +231,7 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
                 return;
             }
             OutputItems.Clear();
+            _context = SynchronizationContext.Current;
             ScriptMetadataConnector.DocumentName = TestDocument;
             ScriptMetadataConnector.DVmetadataValues = null;
             ScriptMetadataConnector.QuestionList = Questions.ToList();
