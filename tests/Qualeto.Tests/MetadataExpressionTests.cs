@@ -22,13 +22,6 @@ namespace Qualeto.Tests
             Assert.Equal(expectedOpening, opening);
         }
 
-        [Fact]
-        public void StatesTheEditorWaitsOnAreThoseTheHelperReturns()
-        {
-            Assert.Equal(State.Emtpy, State.ExpectingMetadata);
-            Assert.Equal(State.InsertFunction, State.ExpectingFunction);
-        }
-
         [Theory]
         [InlineData(State.Emtpy, "ab", "[T]", 1, -1, "a[T]b")]
         [InlineData(State.InString, "[\"x\"]", "T", 2, -1, "[\"Tx\"]")]

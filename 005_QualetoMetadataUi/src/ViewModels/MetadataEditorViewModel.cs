@@ -227,6 +227,7 @@ namespace Qualeto.Metadata.Ui.ViewModels
             {
                 case ExpressionHelper.ExpressionState.ExpectingMetadata:
                 case ExpressionHelper.ExpressionState.InMetadataTag:
+                case ExpressionHelper.ExpressionState.InString:
                     text = "[" + SelectedTag.Name + "]";
                     SvTagCompletionData.DoCompletion(_editor.TextArea, text, _editor.CaretOffset);
                     break;
