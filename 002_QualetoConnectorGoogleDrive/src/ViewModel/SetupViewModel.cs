@@ -57,8 +57,8 @@ namespace Qualeto.Connector.GoogleDrive.ViewModel
             AddQuestionCommand = new RelayCommand(AddQuestion);
             EditQuestionCommand = new RelayCommand(ConfigureQuestion, o => SelectedQuestion != null);
             DeleteQuestionCommand = new RelayCommand(DeleteQuestion, o => SelectedQuestion != null);
-            MoveUpCommand = new RelayCommand(MoveQuestionDown, o => MoveQuestionDownExecute());
-            MoveDownCommand = new RelayCommand(MoveQuestionUp, o => MoveQuestionUpExecute());
+            MoveUpCommand = new RelayCommand(MoveQuestionUp, o => MoveQuestionUpExecute());
+            MoveDownCommand = new RelayCommand(MoveQuestionDown, o => MoveQuestionDownExecute());
 
             SettingsPanelDisable = true;
             QuestionsPanelDisable = false;
