@@ -211,7 +211,7 @@ namespace Qualeto.Connector.PowerSharp
         }
         private void PsLogger(Models.LogType logType, string message)
         {
-            if (_originalContext != null)
+            if (_originalContext != null && logType != Models.LogType.Error)
             {
                 _originalContext?.Post(ScriptLoggerPs, new Tuple<Models.LogType, string>(logType, message));
             }
@@ -338,7 +338,7 @@ namespace Qualeto.Connector.PowerSharp
             var allFileNames = "";
             if (connectorSettings.ExternalReferences.Any())
             {
-                var paths = connectorSettings.ExternalReferences?.Where(x => !string.IsNullOrEmpty(x)).Select(x => Path.GetFileName(x) + '|' + x).Aggregate((fl, next) => fl + '|' + next);
+                var paths = connectorSettings.ExternalReferences?.Where(x => !string.IsNullOrEmpty(x)).Select(x => Path.GetFileName(x) + '|' + x).Aggregate("", (fl, next) => fl + '|' + next);
                 allFileNames = paths;
             }
             if (File.Exists(connectorSettings.ScriptFilePath))
@@ -405,9 +405,10 @@ namespace Qualeto.Connector.PowerSharp
             var files = Directory.GetFiles(destinationDirectory, "*" + extension).Select(Path.GetFileName).ToList();
 
             var i = 1;
+            var name = Path.GetFileNameWithoutExtension(file);
             while (files.Contains(file))
             {
-                file = string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(file), i++, extension);
+                file = string.Format("{0} ({1}){2}", name, i++, extension);
             }
             return Path.GetFileName(file);
         }

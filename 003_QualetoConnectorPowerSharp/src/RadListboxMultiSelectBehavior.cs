@@ -25,6 +25,9 @@ namespace Qualeto.Connector.PowerSharp
         private static void OnSelectedItemsPropertyChanged(DependencyObject target,
             DependencyPropertyChangedEventArgs args)
         {
+            if (args.OldValue is INotifyCollectionChanged oldItems)
+                oldItems.CollectionChanged -=
+                    ((RadListboxMultiSelectBehavior) target).ContextSelectedItems_CollectionChanged;
             if (args.NewValue is INotifyCollectionChanged newItems)
                 newItems.CollectionChanged +=
                     ((RadListboxMultiSelectBehavior) target).ContextSelectedItems_CollectionChanged;

@@ -67,6 +67,15 @@ namespace Qualeto.Tests
         }
 
         [Fact]
+        public void TheEngineReturnsTheScriptsValueAndReportsOnlyErrorsAsCompilerErrors()
+        {
+            var engine = new Connector.PowerSharp.RoslynExtentions.ScriptingEngine();
+            Assert.Equal(2, engine.Execute("1 + 1", default).ReturnValue);
+            Assert.Empty(engine.Compile("#warning check\n1 + 1").CompilerErrors);
+            Assert.NotEmpty(engine.Compile("this is not C#").CompilerErrors);
+        }
+
+        [Fact]
         public void ScriptFileComesBeforeTheInlineScript()
         {
             var file = Path.Combine(_folder, "script.csx");

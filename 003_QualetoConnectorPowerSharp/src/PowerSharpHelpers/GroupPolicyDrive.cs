@@ -15,7 +15,7 @@ internal static class GroupPolicyDrive
         for (var i = 0; i < 27; i++)
             numbers.Add(Math.Pow(2, i));
 
-        var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer");
+        using var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer");
         if (key == null)
             return;
 
@@ -36,7 +36,7 @@ internal static class GroupPolicyDrive
 
     private static List<string> GetDriveList(List<double> numbers, double target)
     {
-        var resultList = ParseSum(numbers, target, new List<double>());
+        var resultList = ParseSum(numbers, target, new List<double>()) ?? new List<double>();
         var drivesToFilter = new List<string>();
         foreach (var i in resultList)
         {

@@ -24,6 +24,8 @@ public class PowerShellEngine : IPowerShellEngine
 
     public async Task<PowerShellResult> ExecuteAsync(string script)
     {
+        _iserror = false;
+        _outputMessage = null;
         _runspace = RunspaceFactory.CreateRunspace(_state);
         _runspace.Open();
         _runspace.SessionStateProxy.SetVariable("ScriptMetadataService", new ScriptMetadataServicePs());
@@ -33,10 +35,18 @@ public class PowerShellEngine : IPowerShellEngine
         var output = new PSDataCollection<PSObject>();
         output.DataAdded += HandleOutputDataReady;
         _pipeline.Streams.Error.DataAdded += HandleErrorDataReady;
-        await Task.Run(() =>
+        try
         {
-            _pipeline.Invoke(null, output);
-        });
+            await Task.Run(() =>
+            {
+                _pipeline.Invoke(null, output);
+            });
+        }
+        finally
+        {
+            _pipeline.Dispose();
+            _runspace.Dispose();
+        }
         return new PowerShellResult
         {
             isError = _iserror,
@@ -46,6 +56,8 @@ public class PowerShellEngine : IPowerShellEngine
 
     public PowerShellResult Execute(string script)
     {
+        _iserror = false;
+        _outputMessage = null;
         _runspace = RunspaceFactory.CreateRunspace(_state);
         _runspace.Open();
         _runspace.SessionStateProxy.SetVariable("ScriptMetadataService", new ScriptMetadataServicePs());
@@ -55,7 +67,15 @@ public class PowerShellEngine : IPowerShellEngine
         var output = new PSDataCollection<PSObject>();
         output.DataAdded += HandleOutputDataReady;
         _pipeline.Streams.Error.DataAdded += HandleErrorDataReady;
-        _pipeline.Invoke(null, output);
+        try
+        {
+            _pipeline.Invoke(null, output);
+        }
+        finally
+        {
+            _pipeline.Dispose();
+            _runspace.Dispose();
+        }
         return new PowerShellResult
         {
             isError = _iserror,
@@ -97,8 +117,7 @@ public class PowerShellEngine : IPowerShellEngine
     private void HandleOutputDataReady(object sender, DataAddedEventArgs e)
     {
         var objects = sender as PSDataCollection<PSObject>;
-        if (objects == null) return;
-        _iserror = false;
+        if (objects == null || _iserror) return;
         SetOutput(objects[e.Index].ToString());
     }
 

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Qualeto.Connector.PowerSharp.PowerSharpHelpers;
+using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.Scripting;
 using Microsoft.CodeAnalysis.CSharp.Scripting;
 
@@ -56,7 +57,7 @@ public class ScriptingEngine : IScriptingEngine
                 .GetResult();
             return new ScriptResult
             {
-                ReturnValue = result
+                ReturnValue = result.ReturnValue
             };
         }
         catch (CompilationErrorException exception)
@@ -74,7 +75,7 @@ public class ScriptingEngine : IScriptingEngine
     {
         try
         {
-            var result = CSharpScript.Create(code, _scriptOption).GetCompilation().GetDiagnostics();
+            var result = CSharpScript.Create(code, _scriptOption).GetCompilation().GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error).ToList();
             if (result.Any())
             {
                 return new ScriptResult

@@ -54,7 +54,7 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
                 Questions.Add(question);
             GroupPolicyDrive.PopulateDrivesToFilter();
 
-            ExecuteScriptCommand = new RelayCommand(ExecuteScript);
+            ExecuteScriptCommand = new RelayCommand(ExecuteScript, o => !_isExecuting);
             StopCommand = new RelayCommand(o => Stop(), o => _isExecuting);
             AvailableTagsInsertCommand = new RelayCommand(InsertTag);
             SaveCommand = new RelayCommand(Save);
@@ -104,6 +104,7 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
                 if (change)
                 {
                     _scriptType = value;
+                    ScriptFilePath = null;
                     CreateEditor("");
                     Modified = true;
                 }
@@ -241,7 +242,8 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
             _cancellation = new CancellationTokenSource();
             _isExecuting = true;
             var csharp = ScriptType != PowerSharpConstants.PowerShell;
-            var references = FrameworkReferences.Select(r => r.AssemblyPath).Concat(ExternalReferences).ToList();
+            var externalReferences = ExternalReferences.ToList();
+            var references = FrameworkReferences.Select(r => r.AssemblyPath).Concat(externalReferences).ToList();
             Task.Run(async () =>
             {
                 try
@@ -250,7 +252,7 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
                     {
                         var engine = _scriptingEngine = new ScriptingEngine();
                         engine.AddReference(references);
-                        foreach (var path in ExternalReferences.Where(File.Exists))
+                        foreach (var path in externalReferences.Where(File.Exists))
                             engine.ImportNamespace(Assemblies.GetNamespaces(path));
                         var result = await engine.ExecuteAsync(script, new Globals { GlobalCancellationToken = _cancellation.Token }, typeof(Globals), _cancellation.Token);
                         foreach (var error in result.CompilerErrors)

@@ -46,7 +46,7 @@ namespace Qualeto.Connector.PowerSharp.Views
             if ((Keyboard.Modifiers & ModifierKeys.Control) <= 0) return;
             if (e.Delta > 0)
                 control.FontSize++;
-            else
+            else if (control.FontSize > 1)
                 control.FontSize--;
         }
 
@@ -84,7 +84,7 @@ namespace Qualeto.Connector.PowerSharp.Views
 
         private void RadPanePreviewKeyUp(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.F5)
+            if (e.Key == Key.F5 && _viewModel.ExecuteScriptCommand.CanExecute(null))
                 _viewModel.ExecuteScriptCommand.Execute(null);
         }
         private bool _inMultiKey;
