@@ -169,14 +169,13 @@ namespace Qualeto.Connector.SharePoint
                 if (field.Type != null && field.Type.Equals(SharePointConstants.TaxonomyFieldTypeString))
                 {
                     var credentials = new NetworkCredential(settings.UserName, settings.Password);
-                    var clientContext = new ClientContext(settings.RunTimeUrl) { Credentials = credentials };
+                    using var clientContext = new ClientContext(settings.RunTimeUrl) { Credentials = credentials };
                     Guid? termGuid = GetTermGuid(value, clientContext, settings.RunTimeUrl, 
                         credentials, field.TermStoreGuid, field.TermSetGuid);
 
                     if (!termGuid.HasValue)
                     {
-                        logMessage(string.Format(Resources.INVALID_VALUE_FOR_FIELD + 
-                                                 value + ":" + field.Title));
+                        logMessage(string.Format(Resources.INVALID_VALUE_FOR_FIELD, value, field.Title));
                         value = "";
                     }
                     else
@@ -466,7 +465,7 @@ namespace Qualeto.Connector.SharePoint
                 if (existsAsListItem)
                 {
                     UploadListItem(context, library, newFileNameWithoutExtension, uniqueTagExists, out parsedFileName, encodedFileNameWithUniqueTag,
-                        encodedName, settings, logMessage, fullServerFilePath, sourceFileExtension, documentName, questions, dvMetadataValues);
+                        newFileNameWithoutExtension, settings, logMessage, fullServerFilePath, sourceFileExtension, documentName, questions, dvMetadataValues);
                 }
                 else 
                 {
@@ -490,12 +489,12 @@ namespace Qualeto.Connector.SharePoint
                     }
                     fullServerFilePath = ReplaceDoubleSlashUrl( fullServerFilePath);
 
-                    logMessage(string.Format(Resources.DESTINATION_FILE_NAME_LOG_MESSAGE + parsedFileName));
-                    logMessage(string.Format(Resources.DESTINATION_SERVER_URL_LOG_MESSAGE + fullServerFilePath));
+                    logMessage(Resources.DESTINATION_FILE_NAME_LOG_MESSAGE + parsedFileName);
+                    logMessage(Resources.DESTINATION_SERVER_URL_LOG_MESSAGE + fullServerFilePath);
 
                     fullServerFilePath = fullServerFilePath.Replace('%', '_');
 
-                    logMessage(string.Format(Resources.UPLOADING_DOCUMENT_LOG_MESSAGE + fullServerFilePath));
+                    logMessage(Resources.UPLOADING_DOCUMENT_LOG_MESSAGE + fullServerFilePath);
 
                     var uploadedFile = context.Credentials == null ? 
                         UploadFileChunked(documentName, context, fullServerFilePath, settings, library, 3) : 
@@ -524,11 +523,11 @@ namespace Qualeto.Connector.SharePoint
                             context.ExecuteQuery();
                             logMessage(Resources.DOCUMENT_DELETED_LOG_MESSAGE);
 
-                            throw new Exception(string.Format(Resources.FIELD_UPDATE_ERROR + 
+                            throw new Exception(Resources.FIELD_UPDATE_ERROR + 
                                                               exception.Message + 
                                                               (exception.InnerException == null ? 
                                                                 "" : ". " + 
-                                                                    exception.InnerException.Message)));
+                                                                    exception.InnerException.Message));
                         }
                     }
 
@@ -543,7 +542,7 @@ namespace Qualeto.Connector.SharePoint
             }
             catch (Exception exception)
             {
-                throw new ConnectorException(string.Format(Resources.UPLOAD_ERROR + exception.Message));
+                throw new ConnectorException(Resources.UPLOAD_ERROR + exception.Message);
             }
         }
 
@@ -659,8 +658,8 @@ namespace Qualeto.Connector.SharePoint
 
                 logMessage(Resources.SETTING_FIELDS_LOG_MESSAGE_COMPLETE);
             }
-            logMessage(string.Format(Resources.UPLOADING_DOCUMENT_LOG_MESSAGE +
-                fullServerFilePath.Substring(0, fullServerFilePath.LastIndexOf('/') + 1) + parsedFileName));
+            logMessage(Resources.UPLOADING_DOCUMENT_LOG_MESSAGE +
+                fullServerFilePath.Substring(0, fullServerFilePath.LastIndexOf('/') + 1) + parsedFileName);
             addedItem.Update();
             context.ExecuteQuery();
 
@@ -671,6 +670,8 @@ namespace Qualeto.Connector.SharePoint
             catch (Exception)
             {
                 addedItem.DeleteObject();
+                context.ExecuteQuery();
+                throw;
             }
         }
 
@@ -720,7 +721,7 @@ namespace Qualeto.Connector.SharePoint
             string documentName, ListItem addedItem, ClientRuntimeContext context)
         {
             var attachmentName = UriEncoder.EncodeSharepointAttachmentName(parsedFileName) + sourceFileExtension;
-            logMessage(string.Format((Resources.SANITISED_ATTACHMENT_NAME + attachmentName)));
+            logMessage(Resources.SANITISED_ATTACHMENT_NAME + attachmentName);
 
             var attachmentInformation = new AttachmentCreationInformation
             {
@@ -735,13 +736,14 @@ namespace Qualeto.Connector.SharePoint
 
             queryExecutionTask.ContinueWith(task =>
             {
+                attachmentInformation.ContentStream.Dispose();
                 logMessage(Resources.UPLOAD_SUCCESSFUL_LOG_MESSAGE);
                 queryExecutionCompleteEvent.Set();
             });
 
             // Wait for the task to complete, but timeout if it takes too long
             bool executionFinished = WaitForTaskResponsively(queryExecutionTask, new decimal(15000));
-            attachmentInformation.ContentStream.Dispose();
+            if (executionFinished) queryExecutionCompleteEvent.WaitOne();
 
             if (!executionFinished)
             {
@@ -866,7 +868,7 @@ namespace Qualeto.Connector.SharePoint
             foreach (var folder in folders)
             {
                 folderPathToCreate = folderPathToCreate + "/" + folder;
-                logMessage(string.Format(Resources.CREATING_FOLDER + folderPathToCreate));
+                logMessage(Resources.CREATING_FOLDER + folderPathToCreate);
                 CreatePathAux(folderPathToCreate, context, library);
 
                 logMessage(string.Format(Resources.FOLDER_CREATED));

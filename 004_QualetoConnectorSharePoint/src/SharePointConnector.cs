@@ -117,12 +117,13 @@ namespace Qualeto.Connector.SharePoint
 
         public void UploadExternal(string documentName, Dictionary<string, string> dvMetadataValues, string name, string folder)
         {
-            UploadDocument(documentName, name, dvMetadataValues);
+            UploadDocument(documentName, name, dvMetadataValues, folder);
         }
 
-        private void UploadDocument(string documentName, string name, Dictionary<string, string> dvMetadataValues)
+        private void UploadDocument(string documentName, string name, Dictionary<string, string> dvMetadataValues, string folder = null)
         {
             var settings = new SharePointSettings(_settings.GetSettingsXml());
+            if (!string.IsNullOrEmpty(folder)) settings.DestinationFolder = folder;
             var online = false;
             if (!string.IsNullOrEmpty(settings.Connection))
             {

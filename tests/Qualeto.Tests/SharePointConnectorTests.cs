@@ -72,6 +72,12 @@ namespace Qualeto.Tests
             Assert.Null(item.Attribute("CheckedOut"));
             Assert.Contains("Info: Creating folder: " + _site + "/Documents/in/B1", _log);
             Assert.Equal("Info: Upload successful", _log.Last());
+
+            var store = Guid.NewGuid();
+            File.WriteAllText(Path.Combine(Root, "taxonomy.xml"), $"<TermStores><TermStore Id='{store}'><TermSet Id='{store}'><Term Id='{Guid.NewGuid()}' Name='Gold' /></TermSet></TermStore></TermStores>");
+            Connector(s => s.Fields.Add(new SharePointLibraryField { Key = "Customer", Title = "Customer", Type = "TaxonomyFieldType", Value = "Silver", TermStoreGuid = store, TermSetGuid = store })).Upload(_document);
+            Assert.Contains("Info: Invalid value for field: Silver:Customer", _log);
+            Assert.True(File.Exists(Stored("Documents/invoice.pdf")));
         }
 
         [Fact]
@@ -83,6 +89,9 @@ namespace Qualeto.Tests
 
             Connector(s => s.Fields.Add(new SharePointLibraryField { Key = "FileLeafRef", Value = "[Customer]: [Batch]?" })).UploadExternal(_document, metadata, "scan 1", null);
             Assert.True(File.Exists(Stored("Documents/ACME_3A B1_3F.pdf")));
+
+            Connector(s => s.DestinationFolder = "in").UploadExternal(_document, metadata, "scan 2", "picked/[Customer]");
+            Assert.True(File.Exists(Stored("Documents/picked/ACME/scan 2.pdf")));
         }
 
         [Fact]
@@ -135,6 +144,9 @@ namespace Qualeto.Tests
 
             var duplicate = Assert.Throws<ConnectorException>(() => Connector(s => { s.DestinationLibraryTitle = "Requests"; s.FileName = "Request Nobody 0"; }).Upload(_document));
             Assert.Equal("Upload failed: An item with this title already exists in the list", duplicate.Message);
+
+            Assert.Throws<ConnectorException>(() => Connector(toList).Upload(Path.ChangeExtension(_document, "missing")));
+            Assert.Equal(2, XElement.Load(Stored("Requests/Forms/list.xml")).Elements("Item").Count());
         }
 
         [Fact]

@@ -312,7 +312,7 @@ namespace Qualeto.Connector.SharePoint.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Invalid value for field:.
+        ///   Looks up a localized string similar to Invalid value for field: {0}:{1}.
         /// </summary>
         internal static string INVALID_VALUE_FOR_FIELD {
             get {

@@ -310,7 +310,7 @@ namespace Qualeto.Connector.SharePoint.SharePointApi
                 IBrowseItem item = null;
                 var retryCount = 0;
                 Exception ex = null;
-                while (item == null || retryCount++ == 3)
+                while (item == null && retryCount++ < 3)
                 {
                     try
                     {
@@ -323,7 +323,7 @@ namespace Qualeto.Connector.SharePoint.SharePointApi
                     }
                 }
 
-                if (ex != null) throw ex;
+                if (item == null) throw ex;
                 yield return item;
             }
         }

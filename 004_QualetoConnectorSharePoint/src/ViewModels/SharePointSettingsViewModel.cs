@@ -501,6 +501,8 @@ namespace Qualeto.Connector.SharePoint.ViewModels
         {
             var currentValue = DestinationLibrary;
             DestinationLibraries.Clear();
+            IsBusyContent = Resources.LOADING_LIBRARIES;
+            IsBusy = true;
 
             try
             {
