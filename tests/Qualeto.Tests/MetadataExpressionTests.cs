@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using Qualeto.Metadata.Ui.Helpers;
+using Qualeto.Metadata.Ui.Models;
 using Xunit;
 using State = Qualeto.Metadata.Ui.Helpers.ExpressionHelper.ExpressionState;
 
@@ -50,11 +52,18 @@ namespace Qualeto.Tests
         public void SafeIndexOfAcceptsTheEndOfTheText()
         {
             Assert.Equal(-1, "a[b".SafeIndexOf('[', 4));
-            Assert.Equal(1, "a[b".SafeIndexOf('[', 3));
+            Assert.Equal(-1, "a[b".SafeIndexOf('[', 3));
             Assert.Equal(-1, "a[b".SafeIndexOf('[', 2));
             Assert.Equal(-1, "a[b".SafeLastIndexOf('[', 4));
             Assert.Equal(1, "a[b".SafeLastIndexOf('[', 3));
             Assert.Equal(-1, "a[b".SafeLastIndexOf('[', 0));
+        }
+
+        [Fact]
+        public void MetadataItemsWithTheSameNameAreEqualThroughTheInterface()
+        {
+            var items = new List<IMetadataItem> { new MetadataItem("Client", "ACME") };
+            Assert.Contains(new MetadataItem("Client", "Other"), items);
         }
     }
 }

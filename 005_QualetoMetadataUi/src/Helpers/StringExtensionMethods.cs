@@ -13,7 +13,7 @@ namespace Qualeto.Metadata.Ui.Helpers
 
             if (index == text.Length)
             {
-                return text.IndexOf(character);
+                return -1;
             }
             
             return text.IndexOf(character, index);

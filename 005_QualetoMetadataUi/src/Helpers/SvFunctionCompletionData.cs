@@ -96,7 +96,7 @@ namespace Qualeto.Metadata.Ui.Helpers
                         int firstQuote;
                         if (closingParen >= 0)
                         {
-                            firstQuote = docText.Substring(lastParen, closingParen - lastParen + 1).IndexOf('\"');
+                            firstQuote = docText.Substring(lastParen, closingParen - lastParen + 1).IndexOf(' ');
                         }
                         else
                         {

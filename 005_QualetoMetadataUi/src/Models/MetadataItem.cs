@@ -44,6 +44,10 @@ namespace Qualeto.Metadata.Ui.Models
             }
             return Name == other.Name;
         }
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as MetadataItem);
+        }
         public override int GetHashCode()
         {
             return Name.GetHashCode();

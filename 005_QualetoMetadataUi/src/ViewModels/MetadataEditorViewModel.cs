@@ -663,7 +663,7 @@ namespace Qualeto.Metadata.Ui.ViewModels
             if (offset != text.Length && text[offset].ToString(CultureInfo.InvariantCulture) == character)
                 return;
 
-            _editor.Text = _editor.Text.Insert(offset, character);
+            _editor.Document.Insert(offset, character);
             _editor.TextArea.Caret.Offset = offset;
         }
 
