@@ -105,11 +105,11 @@ namespace Qualeto.Connector.GoogleDrive
             }
         }
 
-        private Task<IList<DriveFile>> ListAsync(string query, string driveId)
+        private async Task<IList<DriveFile>> ListAsync(string query, string driveId)
         {
             var request = _service.Files.List();
             request.Q = query + " and trashed = false";
-            request.Fields = "files(id, name, mimeType, driveId)";
+            request.Fields = "nextPageToken, files(id, name, mimeType, driveId)";
             request.SupportsAllDrives = true;
             request.IncludeItemsFromAllDrives = true;
             if (!string.IsNullOrEmpty(driveId))
@@ -117,7 +117,14 @@ namespace Qualeto.Connector.GoogleDrive
                 request.Corpora = "drive";
                 request.DriveId = driveId;
             }
-            return Call(async token => (await request.ExecuteAsync(token)).Files);
+            var files = new List<DriveFile>();
+            do
+            {
+                var page = await Call(request.ExecuteAsync);
+                files.AddRange(page.Files);
+                request.PageToken = page.NextPageToken;
+            } while (request.PageToken != null);
+            return files;
         }
 
         private static string Quote(string value) => "'" + value.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
@@ -139,8 +146,17 @@ namespace Qualeto.Connector.GoogleDrive
         {
             IEnumerable<GoogleDriveFolder> children;
             if (folder.IsRoot && folder.FolderType == FolderType.Drive)
-                children = (await Call(_service.Drives.List().ExecuteAsync)).Drives
-                    .Select(d => new GoogleDriveFolder { Id = d.Id, DriveId = d.Id, Name = d.Name, FolderType = FolderType.Drive });
+            {
+                var drives = new List<Google.Apis.Drive.v3.Data.Drive>();
+                var request = _service.Drives.List();
+                do
+                {
+                    var page = await Call(request.ExecuteAsync);
+                    drives.AddRange(page.Drives);
+                    request.PageToken = page.NextPageToken;
+                } while (request.PageToken != null);
+                children = drives.Select(d => new GoogleDriveFolder { Id = d.Id, DriveId = d.Id, Name = d.Name, FolderType = FolderType.Drive });
+            }
             else if (folder.IsRoot && folder.FolderType == FolderType.Share)
                 children = (await ListAsync($"sharedWithMe and mimeType = '{FolderMimeType}'", null))
                     .Select(f => new GoogleDriveFolder { Id = f.Id, DriveId = f.DriveId, Name = f.Name, FolderType = FolderType.Share });

@@ -3,6 +3,8 @@
 // "access-tokens" lists the accepted OAuth2 access tokens ("<token> <email>" a line), "My Drive" is the user's
 // drive, "Shared with me" holds the folders others share, and each folder in "drives" is a shared drive.
 // A file's id is its path below the root, joined by '/'. Requests with another token fail with 401.
+// Lists come in pages, as the service's do: 10 shared drives a page, and files from 100 entries of a folder a page
+// (a query's filter may leave a page short or empty); NextPageToken, given back as PageToken, asks for the next.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -141,13 +143,18 @@ namespace Google.Apis.Drive.v3
         {
             internal ListRequest(DriveService service) : base(service) { }
 
+            public string PageToken { get; set; }
+
             protected override DriveList Execute(string user)
             {
                 var drives = DriveService.LocalPath("drives");
+                var all = (Directory.Exists(drives) ? Directory.GetDirectories(drives) : new string[0]).OrderBy(d => d).ToList();
+                var start = int.Parse(PageToken ?? "0");
                 return new DriveList
                 {
-                    Drives = (Directory.Exists(drives) ? Directory.GetDirectories(drives) : new string[0]).OrderBy(d => d)
-                        .Select(d => new Data.Drive { Id = "drives/" + Path.GetFileName(d), Name = Path.GetFileName(d) }).ToList()
+                    Drives = all.Skip(start).Take(10)
+                        .Select(d => new Data.Drive { Id = "drives/" + Path.GetFileName(d), Name = Path.GetFileName(d) }).ToList(),
+                    NextPageToken = start + 10 < all.Count ? (start + 10).ToString() : null
                 };
             }
         }
@@ -196,6 +203,7 @@ namespace Google.Apis.Drive.v3
             public string Corpora { get; set; }
             public string DriveId { get; set; }
             public bool? IncludeItemsFromAllDrives { get; set; }
+            public string PageToken { get; set; }
 
             protected override FileList Execute(string user)
             {
@@ -215,10 +223,12 @@ namespace Google.Apis.Drive.v3
                     else if (clause.Groups["mime"].Success)
                         filters.Add(f => (f.MimeType == clause.Groups["mime"].Value) == (clause.Groups["op"].Value == "="));
                 }
-                var files = (ids ?? new string[0]).Select(DriveService.Describe)
+                var all = (ids ?? new string[0]).ToList();
+                var start = int.Parse(PageToken ?? "0");
+                var files = all.Skip(start).Take(100).Select(DriveService.Describe)
                     .Where(f => Corpora != "drive" || f.DriveId == DriveId)
                     .Where(f => filters.All(filter => filter(f)));
-                return new FileList { Files = files.ToList() };
+                return new FileList { Files = files.ToList(), NextPageToken = start + 100 < all.Count ? (start + 100).ToString() : null };
             }
 
             private static IEnumerable<string> Children(string id) =>
@@ -322,6 +332,7 @@ namespace Google.Apis.Drive.v3.Data
     public class FileList
     {
         public IList<File> Files { get; set; }
+        public string NextPageToken { get; set; }
     }
 
     public class Drive
@@ -333,6 +344,7 @@ namespace Google.Apis.Drive.v3.Data
     public class DriveList
     {
         public IList<Drive> Drives { get; set; }
+        public string NextPageToken { get; set; }
     }
 
     public class About

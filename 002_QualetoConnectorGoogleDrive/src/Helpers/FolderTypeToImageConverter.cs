@@ -9,7 +9,7 @@ namespace Qualeto.Connector.GoogleDrive.Helpers
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            switch ((FolderType)(value ?? false))
+            switch ((FolderType)(value ?? FolderType.Normal))
             {
                 case FolderType.Normal:
                     return NormalFolderImage.Source;

@@ -104,7 +104,6 @@ namespace Qualeto.Connector.GoogleDrive.Model
                 var picks = new XElement(QPicklistNode);
 
                 q.Add(new XElement(QTagNameNode, cq.TagName));
-                q.Add(new XElement(QTagNameNode, cq.TagName));
                 q.Add(new XElement(QQuestionNode, cq.Question));
                 q.Add(new XElement(QDefaultValueNode, cq.DefaultValue));
                 q.Add(new XElement(QRegexNode, cq.Regex));

@@ -31,6 +31,7 @@ namespace Qualeto.Connector.GoogleDrive.ViewModel
         /// <summary>Runs onTimeout once on the UI thread, after the given seconds, unless StopTimer comes first.</summary>
         public void StartTimer(int seconds, Action onTimeout)
         {
+            StopTimer();
             _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
             _timer.Tick += (sender, e) =>
             {
