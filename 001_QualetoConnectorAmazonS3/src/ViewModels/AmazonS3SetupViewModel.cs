@@ -39,6 +39,7 @@ namespace Qualeto.Connector.AmazonS3.ViewModels
 
         private void ShowLogin()
         {
+            _loginControl?.ViewModel.Dispose();
             _loginControl = new AmazonS3LoginControl(Owner, _connectionServices, _settings);
             _loginControl.ViewModel.LoggedInEvent += (o, e) =>
             {
