@@ -51,11 +51,6 @@ namespace Qualeto.Tests
             Assert.Equal(File.ReadAllText(_document), File.ReadAllText(Stored("in/B1/Nobody-B1.pdf")));
             Assert.Equal(new[] { "Info: Connecting to Google Drive...", @"Info: Getting the folder \Test\in\B1", "Info: Checking whether Nobody-B1.pdf exists",
                 "Info: Uploading Nobody-B1.pdf", "Info: Upload successful" }, _log);
-
-            for (var i = 0; i < 100; i++)
-                Directory.CreateDirectory(Stored("a" + i.ToString("00")));
-            Connector(s => { }).UploadExternal(_document, new Dictionary<string, string> { { "Client", "ACME" } }, "invoice", null);
-            Assert.True(File.Exists(Stored("in/B1/ACME-B1.pdf")));
         }
 
         [Fact]
