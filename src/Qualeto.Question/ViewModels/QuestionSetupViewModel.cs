@@ -174,14 +174,14 @@ namespace Qualeto.Question.ViewModels
             return true;
         }
 
-        public void SortSongs(SortDescriptorCollection sortDescriptors)
+        public void SortPicklistItems(SortDescriptorCollection sortDescriptors)
         {
             var descriptor = sortDescriptors.FirstOrDefault();
             if (descriptor == null) return;
             IComparer<IPicklistStringItem> comparer = descriptor.SortDirection == ListSortDirection.Ascending
-                ? (IComparer<IPicklistStringItem>)new CompareAscending()
+                ? new CompareAscending()
                 : new CompareDescending();
-            var sorted = PicklistItems.OrderBy(i => (IPicklistStringItem)i, comparer).ToList();
+            var sorted = PicklistItems.OrderBy(i => i, comparer).ToList();
             PicklistItems.Clear();
             foreach (var item in sorted)
                 PicklistItems.Add(item);

@@ -105,7 +105,7 @@ namespace Qualeto.Question.Views
             var element = e.OriginalSource as FrameworkElement;
             if (element is TextBlock)
             {
-                var row = (((TextBlock)(element)).ParentOfType<GridViewRow>());
+                var row = element.ParentOfType<GridViewRow>();
                 if (row != null)
                     row.IsSelected = true;
             }
@@ -113,7 +113,7 @@ namespace Qualeto.Question.Views
 
         private void RadGridView_Sorted(object sender, GridViewSortedEventArgs e)
         {
-            _viewModel.SortSongs(((RadGridView)(e.OriginalSource)).SortDescriptors);
+            _viewModel.SortPicklistItems(((RadGridView)e.OriginalSource).SortDescriptors);
         }
 
         #endregion Commands

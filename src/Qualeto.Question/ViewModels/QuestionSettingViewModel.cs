@@ -36,8 +36,8 @@ namespace Qualeto.Question.ViewModels
             _addQuestionCommand = new ActionCommand(AddQuestion);
             _configureQuestionCommand = new ActionCommand(ConfigureQuestion, o => SelectedQuestion != null);
             _deleteQuestionCommand = new ActionCommand(DeleteQuestion, o => SelectedQuestion != null);
-            _moveQuestionDownCommand = new ActionCommand(MoveQuestionDown, o => MoveQuestionDownExecute());
-            _moveQuestionUpCommand = new ActionCommand(MoveQuestionUp, o => MoveQuestionUpExecute());
+            _moveQuestionDownCommand = new ActionCommand(MoveQuestionDown, o => CanMoveQuestionDown());
+            _moveQuestionUpCommand = new ActionCommand(MoveQuestionUp, o => CanMoveQuestionUp());
             LoadQuestions();
         }
 
@@ -112,14 +112,14 @@ namespace Qualeto.Question.ViewModels
                 _questionFields.Add(q);
         }
 
-        private bool MoveQuestionDownExecute()
+        private bool CanMoveQuestionDown()
         {
             if (SelectedQuestion != null)
                 return _questionGridItems.IndexOf(SelectedQuestion) != _questionGridItems.Count - 1;
             return false;
         }
 
-        private bool MoveQuestionUpExecute()
+        private bool CanMoveQuestionUp()
         {
             if (SelectedQuestion != null)
                 return _questionGridItems.IndexOf(SelectedQuestion) != 0;
@@ -146,12 +146,12 @@ namespace Qualeto.Question.ViewModels
             }
         }
 
-        private ConnectorQuestionGridItem _selectedTemplateQuestion;
+        private ConnectorQuestionGridItem _selectedQuestion;
 
         public ConnectorQuestionGridItem SelectedQuestion
         {
-            get { return _selectedTemplateQuestion; }
-            set { SetNotifyingProperty(() => SelectedQuestion, ref _selectedTemplateQuestion, value); }
+            get { return _selectedQuestion; }
+            set { SetNotifyingProperty(() => SelectedQuestion, ref _selectedQuestion, value); }
         }
 
         public ObservableCollection<ConnectorQuestionGridItem> QuestionGridItemList
