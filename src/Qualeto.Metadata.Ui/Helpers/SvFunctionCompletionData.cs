@@ -93,17 +93,17 @@ namespace Qualeto.Metadata.Ui.Helpers
                         int lastParen = docText.SafeLastIndexOf('(', offset);
                         int closingParen = docText.SafeIndexOf(')', offset);
 
-                        int firstQuote;
+                        int firstSpace;
                         if (closingParen >= 0)
                         {
-                            firstQuote = docText.Substring(lastParen, closingParen - lastParen + 1).IndexOf(' ');
+                            firstSpace = docText.Substring(lastParen, closingParen - lastParen + 1).IndexOf(' ');
                         }
                         else
                         {
-                            firstQuote = docText.IndexOfAny(new[] { ' ', '\r', '\n' }, lastParen);
+                            firstSpace = docText.IndexOfAny(new[] { ' ', '\r', '\n' }, lastParen);
                         }
 
-                        if (firstQuote == -1)
+                        if (firstSpace == -1)
                         {
                             completionText += " ";
                             caretOffset = lastParen + completionText.Length + 1;
@@ -123,7 +123,7 @@ namespace Qualeto.Metadata.Ui.Helpers
             return completionText;
         }
 
-        private static string GetSingleQuotedFunctionCompletion(int offset, ExpressionHelper.ExpressionState state, string docText, string t, ref int caretOffset)
+        private static string GetSingleQuotedFunctionCompletion(int offset, ExpressionHelper.ExpressionState state, string docText, string completionText, ref int caretOffset)
         {
             switch (state)
             {
@@ -144,25 +144,25 @@ namespace Qualeto.Metadata.Ui.Helpers
 
                         if (firstQuote == -1)
                         {
-                            t += " \'\'";
-                            caretOffset = lastParen + t.Length;
+                            completionText += " \'\'";
+                            caretOffset = lastParen + completionText.Length;
                         }
                         else
                         {
-                            caretOffset = lastParen + t.Length + 3;
+                            caretOffset = lastParen + completionText.Length + 3;
                         }
 
                         break;
                     }
                 case ExpressionHelper.ExpressionState.InsertFunction:
-                    t += " \'\'";
-                    caretOffset = caretOffset + t.Length;
+                    completionText += " \'\'";
+                    caretOffset = caretOffset + completionText.Length;
                     break;
             }
-            return t;
+            return completionText;
         }
 
-        private static string GetDoubleQuotedFunctionCompletion(int offset, ExpressionHelper.ExpressionState state, string docText, string t, ref int caretOffset)
+        private static string GetDoubleQuotedFunctionCompletion(int offset, ExpressionHelper.ExpressionState state, string docText, string completionText, ref int caretOffset)
         {
             switch (state)
             {
@@ -183,22 +183,22 @@ namespace Qualeto.Metadata.Ui.Helpers
 
                         if (firstQuote == -1)
                         {
-                            t += " \"\"";
-                            caretOffset = lastParen + t.Length;
+                            completionText += " \"\"";
+                            caretOffset = lastParen + completionText.Length;
                         }
                         else
                         {
-                            caretOffset = lastParen + t.Length + 3;
+                            caretOffset = lastParen + completionText.Length + 3;
                         }
 
                         break;
                     }
                 case ExpressionHelper.ExpressionState.InsertFunction:
-                    t += " \"\"";
-                    caretOffset = (caretOffset + t.Length);
+                    completionText += " \"\"";
+                    caretOffset = (caretOffset + completionText.Length);
                     break;
             }
-            return t;
+            return completionText;
         }
     }
 }

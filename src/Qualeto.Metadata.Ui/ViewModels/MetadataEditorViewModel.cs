@@ -762,8 +762,8 @@ namespace Qualeto.Metadata.Ui.ViewModels
 
         private static void MarkDuplicates(IEnumerable<MetadataGroup> metadata)
         {
-            var tagCounts = metadata.SelectMany(group => group.Tags);
-            var duplicatedTags = tagCounts.GroupBy(item => item.Key.ToLower()).ToArray().Select(duplicate => duplicate.ToList())
+            var allTags = metadata.SelectMany(group => group.Tags);
+            var duplicatedTags = allTags.GroupBy(item => item.Key.ToLower()).ToArray().Select(duplicate => duplicate.ToList())
                 .Where(dup => (dup.Count > 1)).SelectMany(tags => tags);
 
             foreach (var duplicatedTag in duplicatedTags)
