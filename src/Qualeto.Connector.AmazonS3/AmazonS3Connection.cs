@@ -213,8 +213,8 @@ namespace Qualeto.Connector.AmazonS3
     {
       var currentSettingsString = Settings;
 
-      var fm = new AmazonS3Setup(ConnectionServices, _connectorSettings);
-      if (fm.ShowDialog() != true)
+      var setupWindow = new AmazonS3Setup(ConnectionServices, _connectorSettings);
+      if (setupWindow.ShowDialog() != true)
         Settings = currentSettingsString;
     }
 
@@ -287,7 +287,7 @@ namespace Qualeto.Connector.AmazonS3
           LogInfo(Resources.FILE_NAME + ":" + newKeyName);
 
           // check the existed file - key name
-          if (FileExits(newKeyName, _connectorSettings.BucketName, amazonS3Client) && !_connectorSettings.OverwriteFileIfItExists)
+          if (FileExists(newKeyName, _connectorSettings.BucketName, amazonS3Client) && !_connectorSettings.OverwriteFileIfItExists)
             throw new ConnectorException(string.Format(Resources.FILE_EXISTS_ERROR, newKeyName));
 
           UploadFiles.Upload(amazonS3Client, _connectorSettings.BucketName,
@@ -366,7 +366,7 @@ namespace Qualeto.Connector.AmazonS3
       // Do nothing.
     }
 
-    private static bool FileExits(string fileKey, string bucketName, IAmazonS3 s3Client)
+    private static bool FileExists(string fileKey, string bucketName, IAmazonS3 s3Client)
     {
       var fileInfo = new S3FileInfo(s3Client, bucketName, fileKey);
 
@@ -443,7 +443,7 @@ namespace Qualeto.Connector.AmazonS3
           LogInfo(Resources.FILE_NAME + ":" + newKeyName);
 
           // check the existed file - key name
-          if (FileExits(newKeyName, _connectorSettings.BucketName, amazonS3Client) && !_connectorSettings.OverwriteFileIfItExists)
+          if (FileExists(newKeyName, _connectorSettings.BucketName, amazonS3Client) && !_connectorSettings.OverwriteFileIfItExists)
             throw new ConnectorException(string.Format(Resources.FILE_EXISTS_ERROR, newKeyName));
 
           UploadFiles.Upload(amazonS3Client, _connectorSettings.BucketName,

@@ -23,7 +23,7 @@ namespace Qualeto.Connector.AmazonS3.Models
         private const string SecretKeyNode = "secretkey";
         private const string RegionalEndPointNode = "region";
 
-        public AmazonS3ConnectorSettings(string settings) : base(settings, AmazonS3Constants.Cs)
+        public AmazonS3ConnectorSettings(string settings) : base(settings, AmazonS3Constants.ConnectionPassphrase)
         {
             ConnectorQuestions = ConnectorQuestionsXml.Read(Root);
             XElementBase.SetAttribute(Root, VersionAttribute, SettingVersion);

@@ -10,7 +10,7 @@ using Qualeto.Connector.AmazonS3.ViewModels;
 namespace Qualeto.Connector.AmazonS3.UserControls
 {
     /// <summary>
-    /// Interaction logic for AmazonS3SettingssControl.xaml
+    /// Interaction logic for AmazonS3SettingsControl.xaml
     /// </summary>
     public partial class AmazonS3SettingsControl : UserControl
     {

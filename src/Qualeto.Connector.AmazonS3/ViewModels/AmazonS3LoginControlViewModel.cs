@@ -140,11 +140,11 @@ namespace Qualeto.Connector.AmazonS3.ViewModels
                 {
                     if (ex.InnerException != null)
                     {
-                        TelerikWindowManager.Alert("Amazon S3", string.Format(Resources.CONNECT_ERROR, ex.InnerException.Message));
+                        TelerikWindowManager.Alert(AmazonS3Constants.MessageBoxCaption, string.Format(Resources.CONNECT_ERROR, ex.InnerException.Message));
                     }
                     else
                     {
-                        TelerikWindowManager.Alert("Amazon S3", string.Format(Resources.CONNECT_ERROR, ex.Message));
+                        TelerikWindowManager.Alert(AmazonS3Constants.MessageBoxCaption, string.Format(Resources.CONNECT_ERROR, ex.Message));
                     }
                 }
             }
