@@ -96,7 +96,7 @@ namespace Qualeto.Connector.GoogleDrive.Model
 
         private XElement SetQuestionsXML()
         {
-            var cqeleement = new XElement(ConnectorQuestionsNode);
+            var questionsElement = new XElement(ConnectorQuestionsNode);
 
             foreach (var cq in ConnectorQuestions)
             {
@@ -123,10 +123,10 @@ namespace Qualeto.Connector.GoogleDrive.Model
                     }
                 }
                 q.Add(picks);
-                cqeleement.Add(q);
+                questionsElement.Add(q);
             }
 
-            return cqeleement;
+            return questionsElement;
         }
 
         private static string ReadNode(XContainer element, string node) => element.Element(node)?.Value;

@@ -29,7 +29,7 @@ namespace Qualeto.Connector.GoogleDrive.ViewModel
         private string _isBusyContent;
         private bool _settingsPanelDisabled;
         private bool _questionsPanelDisabled;
-        private ConnectorQuestion _selectedTemplateQuestion;
+        private ConnectorQuestion _selectedQuestion;
 
         public SetupViewModel()
         {
@@ -57,8 +57,8 @@ namespace Qualeto.Connector.GoogleDrive.ViewModel
             AddQuestionCommand = new RelayCommand(AddQuestion);
             EditQuestionCommand = new RelayCommand(ConfigureQuestion, o => SelectedQuestion != null);
             DeleteQuestionCommand = new RelayCommand(DeleteQuestion, o => SelectedQuestion != null);
-            MoveUpCommand = new RelayCommand(MoveQuestionUp, o => MoveQuestionUpExecute());
-            MoveDownCommand = new RelayCommand(MoveQuestionDown, o => MoveQuestionDownExecute());
+            MoveUpCommand = new RelayCommand(MoveQuestionUp, o => CanMoveQuestionUp());
+            MoveDownCommand = new RelayCommand(MoveQuestionDown, o => CanMoveQuestionDown());
 
             SettingsPanelDisable = true;
             QuestionsPanelDisable = false;
@@ -72,12 +72,12 @@ namespace Qualeto.Connector.GoogleDrive.ViewModel
                 String.Compare(this.GoogleDrive.ConnectedId, ConnectionId, StringComparison.OrdinalIgnoreCase) == 0;
         }
 
-        private bool MoveQuestionDownExecute()
+        private bool CanMoveQuestionDown()
         {
             return SelectedQuestion != null && !(QuestionsList.IndexOf(SelectedQuestion) == (QuestionsList.Count - 1));
         }
 
-        private bool MoveQuestionUpExecute()
+        private bool CanMoveQuestionUp()
         {
             return SelectedQuestion != null && QuestionsList.IndexOf(SelectedQuestion) != 0;
         }
@@ -459,10 +459,10 @@ namespace Qualeto.Connector.GoogleDrive.ViewModel
 
         public ConnectorQuestion SelectedQuestion
         {
-            get { return _selectedTemplateQuestion; }
+            get { return _selectedQuestion; }
             set
             {
-                SetNotifyingProperty(() => SelectedQuestion, ref _selectedTemplateQuestion, value);
+                SetNotifyingProperty(() => SelectedQuestion, ref _selectedQuestion, value);
             }
         }
 
