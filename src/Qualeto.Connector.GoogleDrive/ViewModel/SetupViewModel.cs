@@ -214,8 +214,7 @@ namespace Qualeto.Connector.GoogleDrive.ViewModel
             }
             finally
             {
-                var que = QuestionsList.SingleOrDefault(q => q == SelectedQuestion);
-                SelectedQuestion = que;
+                SelectedQuestion = QuestionsList.SingleOrDefault(q => q == SelectedQuestion);
             }
         }
 
