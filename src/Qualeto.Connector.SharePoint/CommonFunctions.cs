@@ -240,7 +240,7 @@ namespace Qualeto.Connector.SharePoint
 
             context.Load(term.Terms);
             context.ExecuteQuery();
-            foreach (Term subTerm in ((TermSetItem)term).Terms)
+            foreach (Term subTerm in term.Terms)
             {
                 Guid? termId = GetTermGuid(subTerm, queryTermLabel, context);
                 if (termId.HasValue)
@@ -483,7 +483,7 @@ namespace Qualeto.Connector.SharePoint
                         else
                         {
                             throw new ConnectorException(
-                                String.Format(Resources.FILE_EXISTS_ERROR_MESSAGE, (object)fullServerFilePath,
+                                String.Format(Resources.FILE_EXISTS_ERROR_MESSAGE, fullServerFilePath,
                                     settings.DestinationLibraryTitle));
                         }
                     }
@@ -869,7 +869,7 @@ namespace Qualeto.Connector.SharePoint
             {
                 folderPathToCreate = folderPathToCreate + "/" + folder;
                 logMessage(Resources.CREATING_FOLDER + folderPathToCreate);
-                CreatePathAux(folderPathToCreate, context, library);
+                CreateFolder(folderPathToCreate, context, library);
 
                 logMessage(string.Format(Resources.FOLDER_CREATED));
             }
@@ -881,7 +881,7 @@ namespace Qualeto.Connector.SharePoint
         /// <param name="folderPath">Directory path</param>
         /// <param name="context">ClientContext used for access to web services</param>
         /// <param name="library">List library</param>
-        private static void CreatePathAux(string folderPath, ClientContext context, List library)
+        private static void CreateFolder(string folderPath, ClientContext context, List library)
         {
             Folder newFolder = library.RootFolder.Folders.Add(folderPath);
             context.Load(newFolder);
@@ -917,13 +917,13 @@ namespace Qualeto.Connector.SharePoint
 
             var stringIndex = destinationUrl.IndexOf(stringToCheck, StringComparison.Ordinal);
 
-            string roundTwoCheck = destinationUrl;
+            string urlWithoutScheme = destinationUrl;
             if (stringIndex != -1)
             {
-                roundTwoCheck = destinationUrl.Substring(stringToCheck.Length);
+                urlWithoutScheme = destinationUrl.Substring(stringToCheck.Length);
             }
 
-            var updatedUrl = roundTwoCheck.Replace("//", "/");
+            var updatedUrl = urlWithoutScheme.Replace("//", "/");
 
             if (stringIndex != -1)
             {

@@ -14,7 +14,7 @@ namespace Qualeto.Connector.SharePoint.Helpers
     /// </summary>
     public abstract class SharePointSettingsBase : ConnectorSettingsBase
     {
-        protected SharePointSettingsBase(string settings) : base(settings, SharePointConstants.Cs)
+        protected SharePointSettingsBase(string settings) : base(settings, SharePointConstants.ConnectionPassphrase)
         {
         }
 

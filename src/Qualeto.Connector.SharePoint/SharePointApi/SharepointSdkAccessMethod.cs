@@ -276,8 +276,7 @@ namespace Qualeto.Connector.SharePoint.SharePointApi
 
             if (lastLibraryIsCurrent)
             {
-                var field1 = field;
-                var value = sharePointLibraryFields?.SingleOrDefault(f => string.CompareOrdinal(f.Key, field1.InternalName) == 0);
+                var value = sharePointLibraryFields?.SingleOrDefault(f => string.CompareOrdinal(f.Key, field.InternalName) == 0);
                 if (value != null)
                     spField.Value = value.Value;
             }

@@ -39,11 +39,11 @@ namespace Qualeto.Connector.SharePoint.ViewModels
         private SharePointLibrary _selectedMappingLibrary;
         private bool _settingsPanelDisabled;
         private bool _questionsPanelDisabled;
-        private ConnectorQuestion _selectedTemplateQuestion;
+        private ConnectorQuestion _selectedQuestion;
 
         #endregion
 
-        #region Public Proprties
+        #region Public Properties
 
         public ThreadSafeObservableCollection<SharePointLibraryField> Fields { get; } = new ThreadSafeObservableCollection<SharePointLibraryField>();
         public ThreadSafeObservableCollection<SharePointLibrary> MappingLibraries { get; } = new ThreadSafeObservableCollection<SharePointLibrary>();
@@ -176,8 +176,8 @@ namespace Qualeto.Connector.SharePoint.ViewModels
 
         public ConnectorQuestion SelectedQuestion
         {
-            get { return _selectedTemplateQuestion; }
-            set { SetNotifyingProperty(() => SelectedQuestion, ref _selectedTemplateQuestion, value);}
+            get { return _selectedQuestion; }
+            set { SetNotifyingProperty(() => SelectedQuestion, ref _selectedQuestion, value);}
         }
 
         #endregion
@@ -408,8 +408,8 @@ namespace Qualeto.Connector.SharePoint.ViewModels
             AddQuestionCommand = new RelayCommand(AddQuestion);
             EditQuestionCommand = new RelayCommand(ConfigureQuestion, o => SelectedQuestion != null);
             DeleteQuestionCommand = new RelayCommand(DeleteQuestion, o => SelectedQuestion != null);
-            MoveUpCommand = new RelayCommand(MoveQuestionUp, o => MoveQuestionUpExecute());
-            MoveDownCommand = new RelayCommand(MoveQuestionDown, o => MoveQuestionDownExecute());
+            MoveUpCommand = new RelayCommand(MoveQuestionUp, o => CanMoveQuestionUp());
+            MoveDownCommand = new RelayCommand(MoveQuestionDown, o => CanMoveQuestionDown());
 
             SettingsPanelDisable = true;
             QuestionsPanelDisable = false;
@@ -716,12 +716,12 @@ namespace Qualeto.Connector.SharePoint.ViewModels
             _settings.Fields.AddRange(Fields);
         }
 
-        private bool MoveQuestionDownExecute()
+        private bool CanMoveQuestionDown()
         {
             return SelectedQuestion != null && QuestionsList.IndexOf(SelectedQuestion) != QuestionsList.Count - 1;
         }
 
-        private bool MoveQuestionUpExecute()
+        private bool CanMoveQuestionUp()
         {
             return SelectedQuestion != null && QuestionsList.IndexOf(SelectedQuestion) != 0;
         }
@@ -800,8 +800,7 @@ namespace Qualeto.Connector.SharePoint.ViewModels
             }   
             finally
             {
-                var x = QuestionsList.SingleOrDefault(q => q == SelectedQuestion);
-                SelectedQuestion = x;
+                SelectedQuestion = QuestionsList.SingleOrDefault(q => q == SelectedQuestion);
             }
         }
 
