@@ -21,7 +21,7 @@ using Qualeto.Connector.PowerSharp.PowerShellExtentions;
 namespace Qualeto.Connector.PowerSharp
 {
     [Export(typeof(IQualetoConnector))]
-    [ExportMetadata("Guid", "{11111111-2222-3333-4444-555555555551}")]
+    [ExportMetadata("Guid", PowerSharpConstants.ConnectorGuid)]
     [ExportMetadata("ApiVersion", "2.0")]
     public class PowerSharpConnector : IQualetoImportExportConnector
     {
@@ -206,8 +206,8 @@ namespace Qualeto.Connector.PowerSharp
         }
         private void ScriptLoggerPs(object state)
         {
-            var (item1, item2) = (Tuple<Models.LogType, string>)state;
-            ScriptLogger(item1, item2);
+            var (logType, message) = (Tuple<Models.LogType, string>)state;
+            ScriptLogger(logType, message);
         }
         private void PsLogger(Models.LogType logType, string message)
         {
@@ -299,7 +299,7 @@ namespace Qualeto.Connector.PowerSharp
                 resultsScript.CompilerErrors.ToList().ForEach(x => throw new PowerSharpException(x.Text + ". \n"));
             }
         }
-        private void ExecutePowerShellScript(PowerSharpConnectorSettings connectorSettings, string context)
+        private void ExecutePowerShellScript(PowerSharpConnectorSettings connectorSettings, string script)
         {
             var psEngine = new PowerShellEngine();
             if (connectorSettings.FrameworkReferences.Any())
@@ -310,7 +310,7 @@ namespace Qualeto.Connector.PowerSharp
             {
                 psEngine.RegisterAssembly(connectorSettings.ExternalReferences);
             }
-            var resultsScript = psEngine.Execute(context);
+            var resultsScript = psEngine.Execute(script);
             if(string.IsNullOrEmpty(resultsScript.outputMessage) == false && resultsScript.isError == false)
             {
                 LogInfo(resultsScript.outputMessage);
@@ -338,8 +338,7 @@ namespace Qualeto.Connector.PowerSharp
             var allFileNames = "";
             if (connectorSettings.ExternalReferences.Any())
             {
-                var paths = connectorSettings.ExternalReferences?.Where(x => !string.IsNullOrEmpty(x)).Select(x => Path.GetFileName(x) + '|' + x).Aggregate("", (fl, next) => fl + '|' + next);
-                allFileNames = paths;
+                allFileNames = connectorSettings.ExternalReferences?.Where(x => !string.IsNullOrEmpty(x)).Select(x => Path.GetFileName(x) + '|' + x).Aggregate("", (fl, next) => fl + '|' + next);
             }
             if (File.Exists(connectorSettings.ScriptFilePath))
             {
@@ -390,9 +389,9 @@ namespace Qualeto.Connector.PowerSharp
                 connectorSettings.ScriptFilePath = scriptPathReferences;
             if (string.IsNullOrEmpty(assemblyPath) == false)
             {
-                var assemb = assemblyPath.TrimEnd(';').Split(';');
+                var assemblies = assemblyPath.TrimEnd(';').Split(';');
                 connectorSettings.ExternalReferences.Clear();
-                foreach (var item in assemb)
+                foreach (var item in assemblies)
                 {
                     connectorSettings.ExternalReferences.Add(item);
                 }

@@ -19,12 +19,12 @@ internal static class GroupPolicyDrive
         if (key == null)
             return;
 
-        var value = key.GetValue("NoViewOnDrive");
-        var noViewOnDrive = value != null ? double.Parse(value.ToString()) : 0d;
+        var noViewOnDriveValue = key.GetValue("NoViewOnDrive");
+        var noViewOnDrive = noViewOnDriveValue != null ? double.Parse(noViewOnDriveValue.ToString()) : 0d;
         var drivesToFilter = GetDriveList(numbers, noViewOnDrive);
 
-        var value2 = key.GetValue("NoDrives");
-        var noDrive = value2 != null ? double.Parse(value2.ToString()) : 0d;
+        var noDrivesValue = key.GetValue("NoDrives");
+        var noDrive = noDrivesValue != null ? double.Parse(noDrivesValue.ToString()) : 0d;
         if (noDrive.CompareTo(noViewOnDrive) != 0)
         {
             foreach (var drive in GetDriveList(numbers, noDrive).Where(drive => !drivesToFilter.Contains(drive)))
@@ -41,8 +41,8 @@ internal static class GroupPolicyDrive
         foreach (var i in resultList)
         {
             var indexById = numbers.IndexOf(i);
-            var dl = (char) (65 + indexById);
-            drivesToFilter.Add($@"{dl}:\");
+            var driveLetter = (char) (65 + indexById);
+            drivesToFilter.Add($@"{driveLetter}:\");
         }
 
         return drivesToFilter;
@@ -60,8 +60,8 @@ internal static class GroupPolicyDrive
             var n = numbers[i];
             for (var j = i + 1; j < numbers.Count; j++) remaining.Add(numbers[j]);
 
-            var partial_rec = new List<double>(partial) {n};
-            var result = ParseSum(remaining, target, partial_rec);
+            var nextPartial = new List<double>(partial) {n};
+            var result = ParseSum(remaining, target, nextPartial);
             if (result != null)
             {
                 return result;

@@ -35,11 +35,11 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
             FrameworkReferences.Clear();
             foreach (var asm in Assemblies.GetAssemblyNames())
             {
-                var n = Assemblies.QueryAssemblyInfo(asm);
-                if (!string.IsNullOrEmpty(n))
+                var assemblyPath = Assemblies.QueryAssemblyInfo(asm);
+                if (!string.IsNullOrEmpty(assemblyPath))
                     FrameworkReferences.Add(new ReferencedAssembly
                     {
-                        Name = asm, AssemblyPath = n, IsSelected = _referencedAssemblies.Any(i =>
+                        Name = asm, AssemblyPath = assemblyPath, IsSelected = _referencedAssemblies.Any(i =>
                             string.Compare(i.Name, asm, System.StringComparison.InvariantCultureIgnoreCase) == 0)
                     });
             }

@@ -66,7 +66,7 @@ namespace Qualeto.Connector.PowerSharp.ViewModels
 
         public void InsertText(string text)
         {
-            if (string.Compare(ScriptType, "PowerShell", StringComparison.InvariantCultureIgnoreCase) == 0)
+            if (string.Compare(ScriptType, PowerSharpConstants.PowerShell, StringComparison.InvariantCultureIgnoreCase) == 0)
                 text = "$" + text;
 
             if (CodeEditor.TextArea.Selection.IsEmpty)

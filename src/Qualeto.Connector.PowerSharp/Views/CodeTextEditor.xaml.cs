@@ -19,10 +19,10 @@ namespace Qualeto.Connector.PowerSharp.Views
 
         public void InitializeModel(string appType)
         {
-            if (appType.Contains("Connector"))
+            if (appType.Contains(PowerSharpConstants.Connector))
                 _viewModel = new ConnectorEditorViewModel(TextEditor);
 
-            _viewModel.ScriptType = "PowerShell";
+            _viewModel.ScriptType = PowerSharpConstants.PowerShell;
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Qualeto.Connector.PowerSharp.Views
 
         public void InitializeModel(string appType)
         {
-            if (appType.Contains("Connector"))
+            if (appType.Contains(PowerSharpConstants.Connector))
                 _viewModel = new ConnectorEditorViewModel(TextEditor);
         }
 
